@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Zenratec.Hdp.Timeback.Globals;
+
+static class Application
+{
+    public static string ProgramDataFolder
+    {
+        get => Path.Combine(Environment.GetEnvironmentVariable("ProgramData"),
+                            "ZENRATEC\\HDP\\TimeBack\\Agent");
+    }
+
+    public static bool IsBmr
+    {
+        get => Environment.GetEnvironmentVariable("SystemDrive").Equals("X:");
+    }
+
+    public static T GetService<T>() => WebApp.App.Services.GetRequiredService<T>();
+
+    public static ILogger<T> GetLogger<T>()
+    {
+        return WebApp.App == null ? Cli.LoggerFactory.CreateLogger<T>()
+                                  : WebApp.App.Services.GetRequiredService<ILoggerFactory>().CreateLogger<T>();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Zenratec.Hdp.Timeback.Models;
+
+/// <summary>
+/// Adds the required list of database names to a database operation request.
+/// </summary>
+public class TruncateLogRequest : DbOperationRequest
+{
+    public required IList<string> DbNames { get; set; }
+}

@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+
+namespace Zenratec.Talvotor.Timeback.Models
+{
+    /// <summary>
+    /// Every payload sits under one Data property.
+    /// </summary>
+    public class JsonData<T>
+    {
+        public T Data { get; set; }
+    }
+}

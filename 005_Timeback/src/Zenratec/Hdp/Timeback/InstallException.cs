@@ -1,0 +1,9 @@
+using System;
+
+namespace Zenratec.Hdp.Timeback
+{
+    internal class InstallException : Exception
+    {
+        public int ErrorCode { get; init; }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Zenratec.Hdpb.Agent.Wpf.Common;
+
+/// <summary>
+/// Carries the status code and body of a server response.
+/// </summary>
+public class HdpbApiException: Exception
+{
+    private HttpResponse response;
+
+    public int StatusCode => response.StatusCode;
+
+    public string Content => response.Content;
+}
