@@ -179,9 +179,9 @@ namespace Zenratec.Hdpb.Agent.Wpf
 				Icon = MessageBoxIcon.Error,
 				Message = message,
 				Button1 = new MessageBoxButtonStyle(
-					text: ButtonStrings.OK,
-					isCancelButton: false,
-					minWidth: 80),
+					Text: ButtonStrings.OK,
+					IsPrimary: false,
+					Width: 80),
 			});
 
 			// Marking it handled keeps WPF from terminating. Shutdown is still needed because

@@ -142,7 +142,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                var workload = await HdpUtils.GetWorkloadAsync(useCache: true);
+                var workload = await HdpUtils.GetWorkloadAsync(throwOnError: true);
                 return new GetWorkloadResult(workload);
             }
             catch (HdpApiException e) when (e.StatusCode == 404)

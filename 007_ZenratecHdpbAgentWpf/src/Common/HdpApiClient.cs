@@ -71,6 +71,11 @@ public class HdpApiException : Exception
 {
     private HdpApiResponse Response;
 
+    public HdpApiException(HdpApiResponse response) : base(response.ToString())
+    {
+        Response = response;
+    }
+
     public int StatusCode => Response.StatusCode;
     public string Content => Response.Content;
 }

@@ -43,9 +43,9 @@ public class HdpbApiClient
                 {
                     invalidCert = true;
                     serverCert = cert is null ? null : new CertificateInfo(
-                        Subject: cert.GetNameInfo(X509NameType.SimpleName, false),
+                        Name: cert.GetNameInfo(X509NameType.SimpleName, false),
                         Issuer: cert.GetNameInfo(X509NameType.SimpleName, true),
-                        ValidUntil: cert.NotAfter
+                        Expiration: cert.NotAfter
                     );
                     return false;
                 }

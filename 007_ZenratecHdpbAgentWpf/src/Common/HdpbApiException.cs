@@ -7,6 +7,11 @@ public class HdpbApiException: Exception
 {
     private HttpResponse response;
 
+    public HdpbApiException(HttpResponse response) : base(response.ToString())
+    {
+        this.response = response;
+    }
+
     public int StatusCode => response.StatusCode;
 
     public string Content => response.Content;

@@ -59,7 +59,7 @@ public class TimebackApiClient
                 throw new TimebackApiException(response);
             return response;
         }
-        catch (HttpRequestException e)
+        catch (System.Net.Http.HttpRequestException e)
         {   // Show a message box to user if 'connect failure'
             logger.Error(e.ToString());
             ServiceChecker.ShowErrorAndShutdown();

@@ -22,6 +22,14 @@ public partial class LoadingImage : UserControl
         typeof(double),
         typeof(LoadingImage));
 
+    /// <summary>
+    /// SourceProperty
+    /// </summary>
+    public static readonly DependencyProperty SourceProperty = DependencyProperty.Register(
+        nameof(Source),
+        typeof(Uri),
+        typeof(LoadingImage));
+
     public LoadingImage()
     {
         InitializeComponent();
@@ -44,6 +52,15 @@ public partial class LoadingImage : UserControl
         // InnerSize has a private setter because it is only derived from Size.
         get => (double)GetValue(InnerSizeProperty);
         private set => SetValue(InnerSizeProperty, value);
+    }
+
+    /// <summary>
+    /// Source, the image shown inside the rings.
+    /// </summary>
+    public Uri? Source
+    {
+        get => (Uri?)GetValue(SourceProperty);
+        set => SetValue(SourceProperty, value);
     }
 
     /// <summary>

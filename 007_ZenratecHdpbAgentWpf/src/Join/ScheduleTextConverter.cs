@@ -1,5 +1,5 @@
 using Humanizer;
-using Zenratec.Hdpb.Agent.Wpf.Resources.Strings.Join.Overview;
+using Overview = Zenratec.Hdpb.Agent.Wpf.Resources.Strings.Join.Overview;
 
 namespace Zenratec.Hdpb.Agent.Wpf.Join;
 

@@ -74,7 +74,7 @@ public class LogsViewModel : BaseViewModel
         while (LogItems.Count < MaxItems)
         {
             LogItems.Add(new LogItem(LogLevel.Info, now, $"{text} {counter++}"));
-            LogItems.Add(new LogItem(LogLevel.Warn, now, $"{text} {counter++}"));
+            LogItems.Add(new LogItem(LogLevel.Warning, now, $"{text} {counter++}"));
             LogItems.Add(new LogItem(LogLevel.Error, now, $"{text} {counter++}"));
         }
     }
