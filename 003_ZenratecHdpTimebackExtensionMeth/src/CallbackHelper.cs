@@ -32,7 +32,7 @@ internal class CallbackHelper(CallbackArgs args)
         }
         catch (HttpException he)
         {
-            logger.Error(he);
+            logger.Error(he.ToString());
         }
         catch (Exception e)
         {

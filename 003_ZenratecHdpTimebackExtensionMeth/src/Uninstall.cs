@@ -79,7 +79,7 @@ internal class Uninstall : IAsynchronousMethod
     {
         logger.Info("Start to uninstall HDP Agent.");
         // Continue to uninstall HDP Agent even if it fails to remove service.
-        SilentExecutor.Execute(
+        SilentExecutor.Run(
         [
             HdpAgentServiceManager.RemoveService,
             HdpAgentUtils.RemoveProgramFiles,

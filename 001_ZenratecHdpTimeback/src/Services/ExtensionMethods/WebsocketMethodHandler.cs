@@ -54,7 +54,7 @@ internal class WebsocketMethodHandler(WebSocket webSocket, ILogger logger)
         string data = default!;
         // Each chunk must be acknowledged before the next one is sent. A missing ack ends the
         // invocation early, and the completion line is then not logged.
-        while (dr.ReceiveData(out data))
+        while (dr.ReceiveData(ref data))
         {
             SendData(data);
             if (!ReceiveAck())
