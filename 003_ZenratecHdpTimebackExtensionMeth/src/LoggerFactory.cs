@@ -15,7 +15,7 @@ internal static class LoggerFactory
     private static readonly ILogger logger = new DefaultLogger(new LoggerConfiguration()
         .MinimumLevel.ControlledBy(levelSwitch)
         .WriteTo.File(
-            path: Environment.GetEnvironmentVariable("ProgramData") + @"\ZENRATEC\HDP\Timeback\Agent\logs\extension_methods.log",
+            path: Path.Combine(Environment.GetEnvironmentVariable("ProgramData"), @"ZENRATEC\HDP\Timeback\Agent\logs\extension_methods.log"),
             fileSizeLimitBytes: 10L * 1024 * 1024,
             rollOnFileSizeLimit: true,
             retainedFileCountLimit: 3,
