@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Text;
+using System.Text.Json;
 
 namespace Zenratec.Hdp.Timeback.ExtensionMethods;
 
@@ -8,8 +9,11 @@ internal class EnableWinRE : IAsynchronousMethod
 {
     private static readonly ILogger logger = LoggerFactory.GetLogger();
 
+    private string args;
+
     public string Invoke(string args)
     {
+        this.args = args;
         Execute("/info");
         Execute("/enable");
         if (Execute("/enable") != 0)
@@ -30,6 +34,8 @@ internal class EnableWinRE : IAsynchronousMethod
         {
             logger.Warning(output);
         }
+
+        new CallbackHelper(JsonSerializer.Deserialize<CallbackArgs>(args)).PostResult(success, output);
     }
 
     #region private methods

@@ -9,8 +9,11 @@ internal class Uninstall : IAsynchronousMethod
 {
     private static readonly ILogger logger = LoggerFactory.GetLogger();
 
+    private string args;
+
     public string Invoke(string args)
     {
+        this.args = args;
         try
         {
             if (HdpAgentServiceManager.GetService() == null)
@@ -39,7 +42,8 @@ internal class Uninstall : IAsynchronousMethod
 
     public void PostResult(bool success, string output)
     {
-        logger.Info($"PostResult({success}, {output}) - Not implemented.");
+        logger.Info($"PostResult({success}, {output}).");
+        new CallbackHelper(JsonSerializer.Deserialize<CallbackArgs>(args)).PostResult(success, output);
     }
 
     private bool StartUninstallTask()
