@@ -1,10 +1,8 @@
-using System.Text.Json.Serialization;
-
 namespace Zenratec.Hdpb.Agent.Wpf.Common;
 
 /// <summary>
 /// A workload of the management server, read from its snake_case JSON, e.g.
-/// <c>{"uuid": "...", "status": "running"}</c>.
+/// <c>{"uuid": "...", "status": 3}</c>.
 /// </summary>
 public record Workload
 {
@@ -14,10 +12,9 @@ public record Workload
 }
 
 /// <summary>
-/// The status of the workload's backup job. The server sends the snake_case names, e.g.
-/// "not_started" and "network_reconnecting"; Unknown and Fatal are also set by the app itself.
+/// The status of the workload's backup job, sent by the server as its number; Unknown and Fatal
+/// are also set by the app itself.
 /// </summary>
-[JsonConverter(typeof(SnakeCaseJobStatusConverter))]
 public enum JobStatus
 {
     Unknown,
@@ -32,5 +29,3 @@ public enum JobStatus
     Disabled,
     Fatal,
 }
-
-internal class SnakeCaseJobStatusConverter() : JsonStringEnumConverter<JobStatus>(System.Text.Json.JsonNamingPolicy.SnakeCaseLower);

@@ -97,8 +97,8 @@ internal class ConnectHelper(string joinKey)
     }
 
     /// <summary>
-    /// Pairs the agent with the backup server of the join info, then waits until the agent is
-    /// registered with an inventory there.
+    /// Pairs the agent with the backup server of the join info and makes sure that the agent is
+    /// registered there with an inventory, as the agent's quick setup does.
     /// </summary>
     public async Task PrepareInventoryAsync(Action<string> progress)
     {
@@ -114,14 +114,44 @@ internal class ConnectHelper(string joinKey)
             verify_ssl = false,
         }));
 
+        // An inventory registered before, e.g. by an earlier join, is kept.
+        inventoryId = await GetRegisteredInventoryIdAsync(agent);
+        if (!string.IsNullOrEmpty(inventoryId))
+        {
+            return;
+        }
+
         progress(Strings.PreparingInventory);
+
+        // The backup server reaches the agent with the agent's own tokens, which the agent gives
+        // for the signature of the backup server's access token.
+        var signature = info.AccessToken.Split('.')[2];
+        var tokens = JObject.Parse((await agent.PostAsync("/auth/tokens/acquire", JsonSerializer.Serialize(new { signature }))).Content);
+        var destination = Uri.EscapeDataString(new Uri(info.BackupServerUrl).Host);
+        var address = (string?)JObject.Parse((await agent.GetAsync($"/local/ip-address?destination={destination}&noInventory=true")).Content)["ip_address"];
+
+        var response = await new HdpApiClient
+        {
+            Method = "POST",
+            Endpoint = "/inventories",
+            Payload = new
+            {
+                name = "timeback",
+                address,
+                port = 11172,
+                access_token = (string?)tokens["access_token"],
+                refresh_token = (string?)tokens["refresh_token"],
+                tls = true,
+            },
+        }.InvokeOrThrowAsync();
+        logger.Info($"Created an inventory: {response.Content}");
+
+        // The backup server registers the new inventory with the agent.
         for (var i = 0; i < RegistrationPollCount; i++)
         {
-            var response = await agent.GetAsync("/registration");
-            inventoryId = (string?)JObject.Parse(response.Content)["inventory_id"];
+            inventoryId = await GetRegisteredInventoryIdAsync(agent);
             if (!string.IsNullOrEmpty(inventoryId))
             {
-                logger.Info($"Got inventory '{inventoryId}' from HDP registration.");
                 return;
             }
 
@@ -129,6 +159,17 @@ internal class ConnectHelper(string joinKey)
         }
 
         throw new ConnectException(Strings.InventoryNotReady);
+    }
+
+    private static async Task<string?> GetRegisteredInventoryIdAsync(TimebackApiClient agent)
+    {
+        var response = await agent.GetAsync("/registration");
+        var id = (string?)JObject.Parse(response.Content)["inventory_id"];
+        if (!string.IsNullOrEmpty(id))
+        {
+            logger.Info($"Got inventory '{id}' from HDP registration.");
+        }
+        return id;
     }
 
     /// <summary>
