@@ -8,7 +8,6 @@ namespace Zenratec.Hdpb.Agent.Wpf.Common;
 public enum Cursors : uint
 {
     Normal = 32512,
-    Wait = 32514,
     AppStarting = 32650,
 }
 

@@ -6,7 +6,5 @@ namespace Zenratec.Hdpb.Agent.Wpf.Dialogs;
 public enum MessageBoxIcon
 {
     None,
-    Information,
-    Warning,
     Error,
 }

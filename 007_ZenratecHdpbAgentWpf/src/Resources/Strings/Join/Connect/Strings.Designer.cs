@@ -174,15 +174,6 @@ namespace Zenratec.Hdpb.Agent.Wpf.Resources.Strings.Join.Connect {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Connect to Server.
-        /// </summary>
-        public static string Title {
-            get {
-                return ResourceManager.GetString("Title", resourceCulture);
-            }
-        }
-        
-        /// <summary>
         ///   Looks up a localized string similar to An unexpected error occurred..
         /// </summary>
         public static string UnexpectedError {
