@@ -2,7 +2,7 @@ using System.ComponentModel;
 using H.NotifyIcon;
 using Zenratec.Hdpb.Agent.Wpf.About;
 using Zenratec.Hdpb.Agent.Wpf.Common;
-using Zenratec.Hdpb.Agent.Wpf.Log;
+using Zenratec.Hdpb.Agent.Wpf.Controls;
 using Zenratec.Hdpb.Agent.Wpf.Status;
 using Icons = Zenratec.Hdpb.Agent.Wpf.Resources.Images.SystemTray.Icons;
 using CommonStrings = Zenratec.Hdpb.Agent.Wpf.Resources.Strings.Common.Strings;
@@ -83,7 +83,8 @@ public class TrayIcon
     {
         var menu = new ContextMenu();
         AddMenuItem(menu, CommonStrings.TrayMenuStatus, ShowAtTrayArea);
-        AddMenuItem(menu, CommonStrings.TrayMenuLogs, OpenLogsWindow);
+        // The logs window opens as from the status text's logs link (id 2).
+        AddMenuItem(menu, CommonStrings.TrayMenuLogs, HyperlinkNavigationActions.GetAction(2));
         AddMenuItem(menu, CommonStrings.TrayMenuAbout, () => WpfUtils.ShowWindow<AboutWindow>(true));
         menu.Items.Add(new Separator());
         AddMenuItem(menu, CommonStrings.TrayMenuExit, () => Application.Current.Shutdown());
@@ -95,20 +96,6 @@ public class TrayIcon
         var item = new MenuItem { Header = header };
         item.Click += (s, e) => action();
         menu.Items.Add(item);
-    }
-
-    private async void OpenLogsWindow()
-    {
-        try
-        {
-            var window = App.GetService<LogsWindow>();
-            await window.LoadDataAsync();
-            WpfUtils.ShowWindow(window, true);
-        }
-        catch (Exception e)
-        {
-            logger.Error("Failed to open the logs window.", e);
-        }
     }
 
     private void ViewModel_PropertyChanged(object? sender, PropertyChangedEventArgs e)
