@@ -43,7 +43,7 @@ internal class DbBackupHelper
     private ExecutionResult ExecuteDbCommand(string action, DbOperationRequest request, string? extraArgs = null)
     {
         var dbType = request.DbType == DbType.SqlServer ? "sqlserver" : "oracle";
-        var authType = request.AuthType == AuthType.OSAccount ? "os" : "user";
+        var authType = request.AuthType == AuthType.GuestOs ? "os" : "user";
 
         var command = $"{action} --db-type \"{dbType}\" --auth-type \"{authType}\"";
 

@@ -32,7 +32,7 @@ internal class PowerStateHelper
             var state = queue.Take();
             logger.LogInformation($"Set power state: '{state}'.");
 
-            if (state == PowerState.Keepawake)
+            if (state == PowerState.KeepAwake)
             {
                 SetState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED);
             }

@@ -2,7 +2,7 @@ using Zenratec.Hdp.Timeback.Models;
 
 namespace Zenratec.Hdp.Timeback.Services.Interfaces
 {
-    public enum DatabaseType
+    public enum DbType
     {
         /// <summary>
         /// Values start at 1, so 0 is not a database type.
