@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using Zenratec.Hdp.Timeback.Models;
 using Zenratec.Hdp.Timeback.Utils.Windows;
-using Zenratec.Talvotor.Timeback.Utils;
 
 namespace Zenratec.Hdp.Timeback.Utils;
 
