@@ -57,7 +57,7 @@ namespace Zenratec.Hdp.Timeback.Controllers
 
         [HttpPost]
         [Route("tokens/acquire")]
-        [Authorize(Roles = "Local")]
+        [Authorize(Roles = $"{Roles.Local},{Roles.BusinessAgent}")]
         public IActionResult AcquireToken(AcquireTokenPayload payload)
         {
             // SingleOrDefault throws if more than one HdpInfo row exists. With no row, code 1 is
@@ -68,7 +68,7 @@ namespace Zenratec.Hdp.Timeback.Controllers
             {
                 return Unauthorized(new ErrorResponse
                 {
-                    Error = { Code = 1, Message = "No HDP information." }
+                    Error = { Code = ErrorCode.MissingHdpInformation, Message = "No HDP information." }
                 });
             }
             // The caller proves it knows the stored HDP access token by sending its signature
@@ -79,7 +79,7 @@ namespace Zenratec.Hdp.Timeback.Controllers
             {
                 return Unauthorized(new ErrorResponse
                 {
-                    Error = { Code = 2, Message = "Invalid signature." }
+                    Error = { Code = ErrorCode.InvalidSignature, Message = "Invalid signature." }
                 });
             }
             return Ok(new AccessTokenPair

@@ -96,7 +96,7 @@ namespace Zenratec.Hdp.Timeback.Events {
             var req = new Models.HdpApiRequest {
                 Method = "PUT",
                 Endpoint = "/timeback/inventories/" + (string) inventory.uuid + "/networks",
-                Payload = JsonSerializer.Serialize(new { route_mode = (int)inventory.route_mode, static_ipv4_address = ipAddress }),
+                Payload = JsonSerializer.Serialize(new { route_mode = (int)inventory.route_mode, address = ipAddress }),
             };
             var response = proxy.InvokeApi(req);
             if (!response.IsSuccess)

@@ -7,6 +7,10 @@ using Zenratec.Hdp.Timeback.ExtensionMethods;
 using Zenratec.Hdp.Timeback.Models;
 using Zenratec.Hdp.Timeback.Services.Interfaces;
 using Zenratec.Hdp.Timeback.Utils;
+using HttpClient = Zenratec.Hdp.Timeback.Utils.HttpClient;
+using HttpRequestError = Zenratec.Hdp.Timeback.Utils.HttpRequestError;
+using HttpRequestException = Zenratec.Hdp.Timeback.Utils.HttpRequestException;
+using HttpResponse = Zenratec.Hdp.Timeback.Utils.HttpResponse;
 
 namespace Zenratec.Hdp.Timeback.Services
 {
@@ -15,11 +19,56 @@ namespace Zenratec.Hdp.Timeback.Services
         private ILogger<HdpProxyService> logger;
         private HdpApiRequest request;
         private int retryCount;
+        private bool hdpInfoUpdated;
 
         public HdpApiHelper(ILogger<HdpProxyService> logger, HdpApiRequest request)
         {
             this.logger = logger;
             this.request = request;
+        }
+
+        /// <summary>
+        /// Sends the request. A 401 refreshes the token and resends once, and a second 401 is
+        /// returned as is. An unreachable HDP is looked up once through the business connection
+        /// key and the request resent to its new address.
+        /// </summary>
+        public HdpApiResponse InvokeApi()
+        {
+            try
+            {
+                var response = SendRequest();
+                if (response.StatusCode == 401)
+                {
+                    this.logger.LogInformation("HDP token has expired. Try to refresh the token.");
+                    HdpTokenManager.RefreshToken();
+                    response = SendRequest();
+                }
+
+                return new HdpApiResponse
+                {
+                    StatusCode = response.StatusCode,
+                    Content = response.Content
+                };
+            }
+            catch (HttpRequestException ex) when (ex.Error == HttpRequestError.UnsupportedTlsVersion && retryCount < 3)
+            {
+                this.logger.LogWarning($"Got TLS error. Retry... ({++retryCount})");
+                return InvokeApi();
+            }
+            catch (HttpRequestException ex) when (ex.Error == HttpRequestError.UnreachableHost && !hdpInfoUpdated)
+            {
+                hdpInfoUpdated = true;
+                if (!UpdateHdpInfo())
+                {
+                    throw;
+                }
+                return InvokeApi();
+            }
+            catch (HdpApiClientException ex)
+            {
+                this.logger.LogError(ex.Message);
+                throw new HdpApiInvocationException(HdpApiInvocationError.NoHdpInfo);
+            }
         }
 
         /// <summary>

@@ -7,6 +7,8 @@ using Zenratec.Hdp.Timeback.ExtensionMethods;
 using Zenratec.Hdp.Timeback.Models;
 using Zenratec.Hdp.Timeback.Services.Interfaces;
 using Zenratec.Hdp.Timeback.Utils;
+using HttpClient = Zenratec.Hdp.Timeback.Utils.HttpClient;
+using HttpResponse = Zenratec.Hdp.Timeback.Utils.HttpResponse;
 using System.IdentityModel.Tokens.Jwt;
 
 namespace Zenratec.Hdp.Timeback.Services

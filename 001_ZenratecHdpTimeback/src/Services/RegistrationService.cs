@@ -6,6 +6,7 @@ using Zenratec.Hdp.Timeback.Database;
 using Zenratec.Hdp.Timeback.Models;
 using Zenratec.Hdp.Timeback.Services.Interfaces;
 using Zenratec.Hdp.Timeback.Utils;
+using HttpClient = Zenratec.Hdp.Timeback.Utils.HttpClient;
 
 namespace Zenratec.Hdp.Timeback.Services;
 

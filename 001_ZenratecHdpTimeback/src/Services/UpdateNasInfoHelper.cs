@@ -6,6 +6,9 @@ using Zenratec.Hdp.Timeback.ExtensionMethods;
 using Zenratec.Hdp.Timeback.Models;
 using Zenratec.Hdp.Timeback.Services.Interfaces;
 using Zenratec.Hdp.Timeback.Utils;
+using HttpClient = Zenratec.Hdp.Timeback.Utils.HttpClient;
+using HttpRequestError = Zenratec.Hdp.Timeback.Utils.HttpRequestError;
+using HttpRequestException = Zenratec.Hdp.Timeback.Utils.HttpRequestException;
 
 namespace Zenratec.Hdp.Timeback.Services
 {

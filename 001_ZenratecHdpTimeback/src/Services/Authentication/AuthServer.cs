@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
 using Zenratec.Hdp.Timeback.Globals;
+using Zenratec.Hdp.Timeback.Services.Interfaces;
 using Zenratec.Hdp.Timeback.Utils.PInvoke;
 
 namespace Zenratec.Hdp.Timeback.Services.Authentication;

@@ -1,0 +1,6 @@
+namespace Zenratec.Hdp.Timeback.Models;
+
+public class RefreshTokenPayload
+{
+    public string? AccessToken { get; set; }
+}
