@@ -15,7 +15,7 @@ namespace Zenratec.Hdp.Timeback.Utils.PInvoke
             Handle = Kernel32.OpenProcess(PROCESS_QUERY_LIMITED_INFORMATION, false, processId);
             if (Handle == IntPtr.Zero)
             {
-                throw new Win32ApiException("OpenProcess", Marshal.GetLastWin32Error());
+                throw new Win32ApiException(Marshal.GetLastWin32Error());
             }
         }
 

@@ -17,7 +17,7 @@ namespace Zenratec.Hdp.Timeback.Utils.PInvoke
         {
             if (!OpenProcessToken(process.Handle, TOKEN_QUERY, out IntPtr token))
             {
-                throw new Win32ApiException("OpenProcessToken", Marshal.GetLastWin32Error());
+                throw new Win32ApiException(Marshal.GetLastWin32Error());
             }
             Token = token;
         }

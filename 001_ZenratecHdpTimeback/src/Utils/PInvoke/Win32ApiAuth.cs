@@ -38,7 +38,7 @@ namespace Zenratec.Hdp.Timeback.Utils.PInvoke
             {
                 if (!GetTokenInformation(token, TokenGroups, buffer, length, out length))
                 {
-                    throw new Win32ApiException("GetTokenInformation", Marshal.GetLastWin32Error());
+                    throw new Win32ApiException(Marshal.GetLastWin32Error());
                 }
 
                 var count = Marshal.PtrToStructure<TOKEN_GROUPS>(buffer).GroupCount;
@@ -64,7 +64,7 @@ namespace Zenratec.Hdp.Timeback.Utils.PInvoke
         {
             if (!CredRead(target, (uint)CredentialType.Generic, 0, out IntPtr pointer))
             {
-                throw new Win32ApiException("CredRead", Marshal.GetLastWin32Error());
+                throw new Win32ApiException(Marshal.GetLastWin32Error());
             }
             try
             {
@@ -83,7 +83,7 @@ namespace Zenratec.Hdp.Timeback.Utils.PInvoke
         {
             if (!CredDelete(target, (uint)CredentialType.Generic, 0))
             {
-                throw new Win32ApiException("CredDelete", Marshal.GetLastWin32Error());
+                throw new Win32ApiException(Marshal.GetLastWin32Error());
             }
         }
     }

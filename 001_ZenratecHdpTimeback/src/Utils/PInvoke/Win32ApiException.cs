@@ -8,8 +8,8 @@ namespace Zenratec.Hdp.Timeback.Utils.PInvoke
     /// </summary>
     public class Win32ApiException : Exception
     {
-        public Win32ApiException(string function, int error)
-            : base($"{function} failed: {new Win32Exception(error).Message} (ERR={error})")
+        public Win32ApiException(int error)
+            : base($"{new Win32Exception(error).Message} (ERR={error})")
         {
             Error = error;
         }
