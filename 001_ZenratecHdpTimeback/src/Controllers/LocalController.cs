@@ -45,9 +45,8 @@ public class LocalController : ControllerBase
         if (HttpContext.WebSockets.IsWebSocketRequest)
         {
             using WebSocket webSocket = await HttpContext.WebSockets.AcceptWebSocketAsync();
-            // The handler task is discarded, so the socket's using scope ends when this method
-            // returns and may dispose the socket while the handler still uses it.
-            _ = _webSocketService.HandleLocalWebSocket(webSocket);
+            // The handler task is awaited, so the socket's using scope ends only once it is closed.
+            await _webSocketService.HandleLocalWebSocket(webSocket);
         }
         else
         {
@@ -153,14 +152,14 @@ public class LocalController : ControllerBase
         }
 
         EventLog[] logs = _logService.GetEventLogs(limit);
-        return Ok(new { logs });
+        return Ok(new { data = logs });
     }
 
     [HttpGet, Route("traceroute")]
     [Authorize(Roles = Roles.Local)]
     public IActionResult TraceRoute([FromQuery] TraceRouteRequest request)
     {
-        TraceRouteResponse response = _debugService.TraceRoute(request);
+        TraceRouteResult response = _debugService.TraceRoute(request);
         return Ok(response);
     }
 

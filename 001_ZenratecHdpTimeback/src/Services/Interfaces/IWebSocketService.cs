@@ -10,9 +10,9 @@ namespace Zenratec.Hdp.Timeback.Services.Interfaces
     public interface IWebSocketService
     {
         /// <summary>
-        /// Each socket stays owned by the service until it is closed.
+        /// Each socket stays owned by the service until it is closed; the task ends then.
         /// </summary>
-        void HandleLocalWebSocket(WebSocket ws);
+        Task HandleLocalWebSocket(WebSocket ws);
         void SearchNas(WebSocket ws);
         void PushEvent(HdpEvent e);
         void CloseAllConnections();

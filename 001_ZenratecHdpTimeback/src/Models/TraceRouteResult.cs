@@ -1,0 +1,6 @@
+namespace Zenratec.Hdp.Timeback.Models;
+
+public class TraceRouteResult
+{
+    public TraceRouteHop[] Hops { get; set; } = [];
+}
