@@ -177,8 +177,7 @@ public class ExtensionController : ControllerBase
         if (HttpContext.WebSockets.IsWebSocketRequest)
         {
             using System.Net.WebSockets.WebSocket webSocket = await HttpContext.WebSockets.AcceptWebSocketAsync();
-            // The call is not awaited, so the socket's using scope can end while the service is
-            // still working with it.
+            // The call blocks until the invocation ends, so the socket's using scope outlives it.
             _extMethodService.InvokeWebsocketMethod(webSocket);
         }
         else

@@ -122,7 +122,7 @@ public class LocalController : ControllerBase
 
     [HttpGet, Route("nas-devices")]
     [Authorize(Roles = Roles.Local)]
-    public async void SearchNasDevices()
+    public async Task SearchNasDevices()
     {
         if (HttpContext.WebSockets.IsWebSocketRequest)
         {
