@@ -32,6 +32,6 @@ public class Services
         }
 
         var service = new DebugService(Zenratec.Hdp.Timeback.Globals.Application.GetLogger<DebugService>());
-        return service.CreateDiagnosticReport(extraLogPaths);
+        return service.CreateDebugReportAsync(extraLogPaths).Result;
     }
 }

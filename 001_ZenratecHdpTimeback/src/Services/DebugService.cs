@@ -7,6 +7,7 @@ using HDPTimebackAPI.Utils;
 using Microsoft.Extensions.Logging;
 using Zenratec.Hdp.Timeback.ExtensionMethods;
 using Zenratec.Hdp.Timeback.Models;
+using Zenratec.Hdp.Timeback.Services.Debug;
 using Zenratec.Hdp.Timeback.Services.Interfaces;
 using Zenratec.Hdp.Timeback.Utils;
 

@@ -9,7 +9,7 @@ namespace Zenratec.Hdp.Timeback.Services.Interfaces
         /// <summary>
         /// Extra folders are added to the report alongside the default contents.
         /// </summary>
-        Task<string> CreateDebugReportAsync(string[] extraFolders);
+        Task<string> CreateDebugReportAsync(string[]? extraFolders = null);
         TraceRouteResult TraceRoute(TraceRouteRequest request);
     }
 }

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace Zenratec.Talvotor.Timeback.Models
+namespace Zenratec.Hdp.Timeback.Models
 {
     /// <summary>
     /// Every payload sits under one Data property.

@@ -1,4 +1,4 @@
-namespace Zenratec.Talvotor.Timeback.Models
+namespace Zenratec.Hdp.Timeback.Models
 {
     public class SystemInfoInternal            //holds the system infos
     {

@@ -7,12 +7,14 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
-using Zenratec.Talvotor.Timeback.Models;
-using Zenratec.Talvotor.Timeback.Services.Interfaces;
-using Zenratec.Talvotor.Timeback.Utils;
-using OS = Zenratec.Talvotor.Timeback.Utils.Windows.OperatingSystem;
+using Zenratec.Hdp.Timeback.Globals;
+using Zenratec.Hdp.Timeback.Models;
+using Zenratec.Hdp.Timeback.Services.Interfaces;
+using Zenratec.Hdp.Timeback.Services.Recovery;
+using Zenratec.Hdp.Timeback.Utils;
+using OS = Zenratec.Hdp.Timeback.Utils.Windows.OperatingSystem;
 
-namespace Zenratec.Talvotor.Timeback.Services
+namespace Zenratec.Hdp.Timeback.Services
 {
     /// <summary>
     /// Holds at most one media creation job at a time; a finished job stays in runner so its final

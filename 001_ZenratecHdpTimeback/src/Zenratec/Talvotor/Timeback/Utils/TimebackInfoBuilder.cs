@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 using System.Reflection;
-using Zenratec.Talvotor.Timeback.Models;
+using Zenratec.Hdp.Timeback.Models;
 
-namespace Zenratec.Talvotor.Timeback.Utils
+namespace Zenratec.Hdp.Timeback.Utils
 {
     /// <summary>
     /// Fluent builder: each Add call fills fields of one shared TimebackInfo, and Build returns
