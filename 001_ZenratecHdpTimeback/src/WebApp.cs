@@ -145,6 +145,7 @@ internal class WebApp(string[] args)
         builder.Services.AddSingleton<IHdpProxyService, HdpProxyService>();
         builder.Services.AddSingleton<ILogService, LogService>();
         builder.Services.AddSingleton<IPowerShellService, PowerShellService>();
+        builder.Services.AddSingleton<IRecoveryService, Zenratec.Talvotor.Timeback.Services.RecoveryService>();
         builder.Services.AddSingleton<IRegistrationService, RegistrationService>();
         builder.Services.AddSingleton<ISystemService, SystemService>();
         builder.Services.AddSingleton<ISystemTrayService, SystemTrayService>();

@@ -36,4 +36,19 @@ public static class JwtSecurityKey
     }
 
     public static SecurityKey Key { get; }
+
+    /// <summary>
+    /// The keys that signed tokens before key_{version}: the unversioned "key" that
+    /// Globals.Utilities.SigningKey writes, and the key files of earlier versions.
+    /// </summary>
+    public static string[] GetLegacyKeyPaths()
+    {
+        var paths = new List<string> { "key" };
+        for (var i = 0; i < version; i++)
+        {
+            paths.Add(Path.Combine(Application.ProgramDataFolder, $"key_{i}"));
+        }
+
+        return paths.Where(File.Exists).ToArray();
+    }
 }

@@ -1,0 +1,2 @@
+global using Zenratec.Hdp.Timeback.Exceptions;
+global using Zenratec.Hdp.Timeback.Globals;
