@@ -10,6 +10,7 @@ using Zenratec.Hdp.Timeback.ExtensionMethods;
 using Zenratec.Hdp.Timeback.Globals;
 using Zenratec.Hdp.Timeback.Middlewares;
 using Zenratec.Hdp.Timeback.Services;
+using Zenratec.Hdp.Timeback.Services.Authentication;
 using Zenratec.Hdp.Timeback.Services.Interfaces;
 using Serilog;
 
@@ -145,7 +146,7 @@ internal class WebApp(string[] args)
         builder.Services.AddSingleton<IHdpProxyService, HdpProxyService>();
         builder.Services.AddSingleton<ILogService, LogService>();
         builder.Services.AddSingleton<IPowerShellService, PowerShellService>();
-        builder.Services.AddSingleton<IRecoveryService, Zenratec.Talvotor.Timeback.Services.RecoveryService>();
+        builder.Services.AddSingleton<IRecoveryService, RecoveryService>();
         builder.Services.AddSingleton<IRegistrationService, RegistrationService>();
         builder.Services.AddSingleton<ISystemService, SystemService>();
         builder.Services.AddSingleton<ISystemTrayService, SystemTrayService>();

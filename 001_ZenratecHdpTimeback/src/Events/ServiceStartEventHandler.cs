@@ -1,4 +1,5 @@
 using Zenratec.Hdp.Timeback.Services;
+using Zenratec.Hdp.Timeback.Services.Authentication;
 using Zenratec.Hdp.Timeback.Services.Interfaces;
 using Zenratec.Hdp.Timeback.Utils;
 using System.Net.NetworkInformation;

@@ -225,7 +225,7 @@ namespace Zenratec.Hdp.Timeback.Services
             {
                 File.Delete(filePath);
             }
-            using (HttpClient client = new HttpClient())
+            using (System.Net.Http.HttpClient client = new System.Net.Http.HttpClient())
             {
                 using (Stream stream = client.GetStreamAsync(url).Result)
                 {
