@@ -7,7 +7,7 @@ namespace Zenratec.Hdp.Timeback;
 /// <summary>
 /// Runs the agent as a Windows service, or from a console with the same start.
 /// </summary>
-internal class Program
+public class Program
 {
     static void Main(string[] args)
     {
