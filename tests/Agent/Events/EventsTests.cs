@@ -241,6 +241,15 @@ public class EventsTests(AgentHostFixture host)
     }
 
     [Fact]
+    public async Task NasDiscoveryEndsInItsRegistryErrorHere()
+    {
+        using var ws = await ConnectAsync("local/nas-devices", JwtRole.Local);
+
+        // 002's LogManager reads HKLM, so the driver fails and the socket is dropped (the agent goes on).
+        await Assert.ThrowsAsync<IOException>(() => ws.ReceiveAsync(new byte[1024], Timeout));
+    }
+
+    [Fact]
     public async Task ProductIdMustBeAGuid()
     {
         var response = await host.CreateAuthorizedClient(JwtRole.Local).PostAsJsonAsync("local/product-id", new { product_id = "not-a-guid" });
