@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Xunit;
 using Zenratec.Hdp.Timeback.Utils;
 using Zenratec.Hdp.Timeback.Utils.PInvoke;
 
