@@ -1,17 +1,15 @@
 using System.Reflection;
-using Xunit;
+using Timeback.Tests.Agent.Host;
 using Zenratec.Hdp.Timeback.Services;
 
 namespace Timeback.Tests.Agent.System;
 
-[CollectionDefinition(nameof(ProcessPathCollection), DisableParallelization = true)]
-public class ProcessPathCollection { }
-
 /// <summary>
 /// The third-party part of <c>GET bmr/drivers</c>: the output of <c>pnputil /enum-drivers</c>,
-/// here printed by a stand-in "cmd" put first on PATH, read into "[provider] name" entries.
+/// here printed by a stand-in "cmd" put first on PATH, read into "[provider] name" entries. In the
+/// agent host's collection: only the agent runs "cmd", and its logger comes from the host.
 /// </summary>
-[Collection(nameof(ProcessPathCollection))]
+[Collection(AgentHostCollection.Name)]
 public class DriverListTests
 {
     private const string PnpUtilOutput = """
