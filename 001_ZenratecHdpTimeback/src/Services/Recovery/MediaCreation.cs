@@ -119,8 +119,9 @@ internal class MediaCreationTaskRunner
             Status.Running => new MediaCreationStatus
             {
                 Status = MediaCreationStatus.StatusCode.Running,
-                Percentage = (int)(currentStep!.Progress * 100),
-                Detail = currentStep.DisplayMessage
+                // Running is set while the steps are still being built, before currentStep is.
+                Percentage = (int)((currentStep?.Progress ?? 0) * 100),
+                Detail = currentStep?.DisplayMessage
             },
             Status.Success => new MediaCreationStatus { Status = MediaCreationStatus.StatusCode.Done, Percentage = 100 },
             Status.Error => new MediaCreationStatus { Status = MediaCreationStatus.StatusCode.Error },
