@@ -18,11 +18,12 @@ static class Application
         get => Environment.GetEnvironmentVariable("SystemDrive").Equals("X:");
     }
 
-    public static T GetService<T>() => WebApp.App.Services.GetRequiredService<T>();
+    public static T GetService<T>() => WebApp.App == null ? Cli.Services.Delegate.GetService<T>()
+                                                        : WebApp.App.Services.GetRequiredService<T>();
 
     public static ILogger<T> GetLogger<T>()
     {
-        return WebApp.App == null ? Cli.LoggerFactory.CreateLogger<T>()
+        return WebApp.App == null ? Cli.Services.Delegate.GetLogger<T>()
                                   : WebApp.App.Services.GetRequiredService<ILoggerFactory>().CreateLogger<T>();
     }
 }
