@@ -50,6 +50,6 @@ public class Services : IApplicationDelegate
         }
 
         var service = new DebugService(Zenratec.Hdp.Timeback.Globals.Application.GetLogger<DebugService>());
-        return service.CreateDiagnosticReport(extraLogPaths);
+        return service.CreateDebugReportAsync(extraLogPaths).Result;
     }
 }
