@@ -3,7 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Timeback.Tests.Agent.Host;
 
-namespace Timeback.Tests.Agent.System;
+namespace Timeback.Tests.Agent.SystemRoutes;
 
 /// <summary>
 /// The db-backup routes through the agent's host, with a stand-in for the database-backup tool

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 using Zenratec.Hdp.Timeback.Utils;
 using Zenratec.Hdp.Timeback.Utils.PInvoke;
 
-namespace Timeback.Tests.Agent.System;
+namespace Timeback.Tests.Agent.SystemRoutes;
 
 /// <summary>
 /// The disk and volume layouts as Windows writes them into the buffers of its disk calls

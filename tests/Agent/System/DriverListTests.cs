@@ -2,7 +2,7 @@ using System.Reflection;
 using Timeback.Tests.Agent.Host;
 using Zenratec.Hdp.Timeback.Services;
 
-namespace Timeback.Tests.Agent.System;
+namespace Timeback.Tests.Agent.SystemRoutes;
 
 /// <summary>
 /// The third-party part of <c>GET bmr/drivers</c>: the output of <c>pnputil /enum-drivers</c>,

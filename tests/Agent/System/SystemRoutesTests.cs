@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Timeback.Tests.Agent.Host;
 
-namespace Timeback.Tests.Agent.System;
+namespace Timeback.Tests.Agent.SystemRoutes;
 
 /// <summary>
 /// The system routes that need no Windows, through the agent's host.
