@@ -52,10 +52,10 @@ api.MapPost("/auth/login", async (HttpRequest request) =>
     var body = await ReadBody(request);
     if (Str(body["username"]) != options.Username || Str(body["password"]) != options.Password)
         return Error(401, WrongCredentials, "Incorrect username or password.");
-    // The agent sends the code as "totp" or "securityCode".
-    if (!string.IsNullOrEmpty(options.SecurityCode) && Str(body["totp"] ?? body["securityCode"]) != options.SecurityCode)
+    // The agent sends the code as "totp".
+    if (!string.IsNullOrEmpty(options.SecurityCode) && Str(body["totp"]) != options.SecurityCode)
         return Error(401, WrongSecurityCode, "Incorrect security code.");
-    log.LogInformation("Login of '{User}' (device {Device}).", options.Username, Str(body["device_id"] ?? body["ntlmType"]));
+    log.LogInformation("Login of '{User}' (device {Device}).", options.Username, Str(body["device_id"]));
     return Results.Ok(tokens.IssuePair());
 });
 
@@ -158,7 +158,7 @@ secured.MapPost("/inventories/{id}/refresh", (string id) =>
 secured.MapPut("/timeback/inventories/{id}/networks", async (string id, HttpRequest request) =>
 {
     var body = await ReadBody(request);
-    var address = Str(body["address"] ?? body["static_ipv4_address"]);
+    var address = Str(body["address"]);
     if (string.IsNullOrEmpty(address) || body["route_mode"] is null)
         return Error(400, 400, "route_mode and address are required.");
     lock (store)

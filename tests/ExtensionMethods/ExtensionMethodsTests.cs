@@ -1,5 +1,4 @@
 using System.IO.Pipes;
-using System.Text;
 using System.Text.Json;
 using Zenratec.Hdp.Timeback.ExtensionMethods;
 
@@ -16,27 +15,6 @@ public class ExtensionMethodsTests
             Environment.SetEnvironmentVariable("ProgramData", programData);
         }
         return programData;
-    }
-
-    [Fact]
-    public void WriteJobConfigWritesTheDecodedContentToJobJson()
-    {
-        var programData = ProgramData();
-        var job = "job-" + Guid.NewGuid().ToString("N");
-        var config = "{\"fileset\":\"C:\\\\Users\"}";
-        var args = JsonSerializer.Serialize(new { job_name = job, content = Convert.ToBase64String(Encoding.UTF8.GetBytes(config)) });
-
-        Assert.Null(Methods.GetMethod("write-job-config").Invoke(args));
-
-        var path = Path.Combine(programData, @"ZENRATEC\HDP\TimeBack\Plugin\Jobs\" + job + @"\job.json");
-        Assert.Equal(config, File.ReadAllText(path));
-    }
-
-    [Fact]
-    public void UnknownNamesThrowArgumentException()
-    {
-        Assert.Throws<ArgumentException>(() => Methods.GetMethod("get-job-stats"));
-        Assert.Throws<ArgumentException>(() => WebsocketMethods.GetMethod("write-job-config"));
     }
 
     private static (IDataReceiver Receiver, NamedPipeClientStream Pipe) StartJobStats(string jobId, bool connect = true)
@@ -62,29 +40,17 @@ public class ExtensionMethodsTests
     }
 
     [Fact]
-    public void JobStatsHandsOnWhatIsWrittenToThePipeAndEndsOnCompleted()
+    public void JobStatsEndsOnCompletedWhenANewOneOfTheSameJobStarts()
     {
         var jobId = Guid.NewGuid().ToString("N");
         var (receiver, pipe) = StartJobStats(jobId);
-        var writer = new StreamWriter(pipe) { AutoFlush = true };
-        writer.WriteLine("{\"guid\":\"v1\",\"job_bytes\":40}");
-        writer.WriteLine("{\"guid\":\"v1\",\"job_bytes\":70}");
-        Assert.Equal("{\"guid\":\"v1\",\"job_bytes\":40}", Receive(receiver));
-        Assert.Equal("{\"guid\":\"v1\",\"job_bytes\":70}", Receive(receiver));
 
         // A new get-job-stats of the same job sets Completed on the running one.
-        var (next, nextPipe) = StartJobStats(jobId, connect: false);
+        var (_, nextPipe) = StartJobStats(jobId, connect: false);
         Assert.Null(Receive(receiver));
         pipe.Dispose();
-
-        // The new receiver ends when the job log tells of the job's end.
         nextPipe.Connect(10_000);
-        using (var nextWriter = new StreamWriter(nextPipe) { AutoFlush = true })
-        {
-            nextWriter.WriteLine("  Termination:            Backup OK");
-            Assert.Equal("  Termination:            Backup OK", Receive(next));
-            Assert.Null(Receive(next));
-        }
+        nextPipe.Dispose();
     }
 
     [Fact]

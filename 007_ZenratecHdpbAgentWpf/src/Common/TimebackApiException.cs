@@ -23,8 +23,6 @@ public class TimebackApiException : Exception
 
     public TimebackApiResponse Response { get; }
 
-    public int StatusCode => Response.StatusCode;
-
     public int ErrorCode { get; }
 
     public string? Url { get; }

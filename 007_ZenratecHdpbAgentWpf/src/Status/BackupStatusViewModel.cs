@@ -22,9 +22,6 @@ public partial class BackupStatusViewModel : BaseViewModel
     private JobStatus jobStatusValue = JobStatus.Unknown;
 
     [ObservableProperty]
-    private string? workloadId;
-
-    [ObservableProperty]
     private string? progressText;
 
     [ObservableProperty]
@@ -59,7 +56,6 @@ public partial class BackupStatusViewModel : BaseViewModel
     {
         WpfUtils.RunOnUIThread(() =>
         {
-            WorkloadId = workload?.Uuid;
             JobStatusValue = workload?.Status ?? JobStatus.Unknown;
 
             if (reset || JobStatusValue.IsFinished())

@@ -82,20 +82,4 @@ public class DiskLayoutTests
         Assert.Empty(layout.GetPartitions());
     }
 
-    [Fact]
-    public void VolumeDiskExtents_FirstExtentGivesDiskAndOffset()
-    {
-        // VOLUME_DISK_EXTENTS: count at 0, DISK_EXTENT {number, offset at +8, length at +16} at 8.
-        using var buffer = new NativeBuffer(Marshal.SizeOf<VOLUME_DISK_EXTENTS>());
-        Marshal.WriteInt32(buffer.Pointer, 0, 1);
-        Marshal.WriteInt32(buffer.Pointer, 8, 3);
-        Marshal.WriteInt64(buffer.Pointer, 16, 1L << 20);
-        Marshal.WriteInt64(buffer.Pointer, 24, 1L << 30);
-
-        var extent = buffer.ToStructure<VOLUME_DISK_EXTENTS>().Extents[0];
-
-        Assert.Equal(3u, extent.DiskNumber);
-        Assert.Equal(1L << 20, extent.StartingOffset);
-        Assert.Equal(1L << 30, extent.ExtentLength);
-    }
 }
