@@ -101,16 +101,17 @@ internal class HdpEventHandler(BackupStatusViewModel vm, ConnectionMonitor monit
 
     private async Task WaitJobFinishedAsync()
     {
+        var source = new CancellationTokenSource();
         try
         {
             // The source is never disposed; clearing the field in finally is what marks polling as
-            // no longer active.
-            mCancellationTokenSource = new CancellationTokenSource();
-            await PollWorkloadStatusAsync(mCancellationTokenSource.Token);
+            // no longer active. A newer wait's source is left in place.
+            mCancellationTokenSource = source;
+            await PollWorkloadStatusAsync(source.Token);
         }
         finally
         {
-            mCancellationTokenSource = null;
+            Interlocked.CompareExchange(ref mCancellationTokenSource, null, source);
         }
     }
 

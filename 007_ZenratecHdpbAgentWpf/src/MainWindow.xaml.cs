@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             trayIcon.ShowAtTrayArea();
         }
 
-        UpdateServerUrlAsync();
+        _ = UpdateServerUrlAsync().ContinueWith(t => logger.Error(t.Exception!.ToString()), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     /// <summary>
@@ -171,41 +171,50 @@ public partial class MainWindow : Window
             }
         }
 
-        // Finds the existing, manually created backup job.
-        var inventoryId = await GetInventoryIdAsync();
-        if (string.IsNullOrEmpty(inventoryId))
+        try
         {
-            return new GetWorkloadResult(null);
-        }
-
-        var response = await new HdpApiClient
-        {
-            Method = "GET",
-            Endpoint = "/jobs",
-            Parameters = "hv_type=timeback&job_type=backup"
-        }.InvokeAsync();
-        if (!response.IsSuccessful)
-        {
-            logger.Warning($"Failed to get HDP jobs: {response}");
-            return new GetWorkloadResult(null);
-        }
-        dynamic jobs = JObject.Parse(response.Content);
-        foreach (var job in jobs.data)
-        {
-            if ((string)job.inventory_id == inventoryId)
+            // Finds the existing, manually created backup job.
+            var inventoryId = await GetInventoryIdAsync();
+            if (string.IsNullOrEmpty(inventoryId))
             {
-                var jobId = (string)job.uuid;
-                logger.Info($"Found existing HDP backup job: '{jobId}'.");
-                var workload = await GetWorkloadAsync(jobId);
-                if (workload != null)
+                return new GetWorkloadResult(null);
+            }
+
+            var response = await new HdpApiClient
+            {
+                Method = "GET",
+                Endpoint = "/jobs",
+                Parameters = "hv_type=timeback&job_type=backup"
+            }.InvokeAsync();
+            if (!response.IsSuccessful)
+            {
+                logger.Warning($"Failed to get HDP jobs: {response}");
+                return new GetWorkloadResult(null);
+            }
+            dynamic jobs = JObject.Parse(response.Content);
+            foreach (var job in jobs.data)
+            {
+                if ((string)job.inventory_id == inventoryId)
                 {
-                    logger.Info($"Found existing workload: '{workload.Uuid}'.");
-                    App.Config.WorkloadId = workload.Uuid;
-                    return new GetWorkloadResult(workload);
+                    var jobId = (string)job.uuid;
+                    logger.Info($"Found existing HDP backup job: '{jobId}'.");
+                    var workload = await GetWorkloadAsync(jobId);
+                    if (workload != null)
+                    {
+                        logger.Info($"Found existing workload: '{workload.Uuid}'.");
+                        App.Config.WorkloadId = workload.Uuid;
+                        return new GetWorkloadResult(workload);
+                    }
                 }
             }
+            return new GetWorkloadResult(null);
         }
-        return new GetWorkloadResult(null);
+        catch (Exception e) when (IsTransientError(e))
+        {
+            // As above: a transient error must not trigger the Join dialog.
+            logger.Error("Failed to find the workload due to a transient error.", e);
+            return new GetWorkloadResult(null, Retryable: true);
+        }
     }
 
     private static bool IsTransientError(Exception e) => e switch

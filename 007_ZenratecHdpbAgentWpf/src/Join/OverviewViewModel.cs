@@ -41,7 +41,8 @@ public partial class OverviewViewModel : PageDataContext
 
     /// <summary>
     /// Ending the wizard goes through this method twice: once from the finish button and again from
-    /// the window's Closed handler. The flag lets only the first call do the work.
+    /// the window's Closed handler. The flag lets only the first call do the work; a failed workload
+    /// fetch clears it, so a later call tries again.
     /// </summary>
     public override async Task<Page> ExecutePageActionAsync(Page page)
     {
@@ -50,8 +51,12 @@ public partial class OverviewViewModel : PageDataContext
         executed = true;
 
         // Initialize status window
-        var workload = await HdpUtils.GetWorkloadAsync()
-            ?? throw new System.Exception("no workload");
+        var workload = await HdpUtils.GetWorkloadAsync();
+        if (workload == null)
+        {
+            executed = false;
+            throw new System.Exception("no workload");
+        }
 
         var window = App.GetService<BackupStatusWindow>();
         window.ViewModel.Refresh(workload, reset: true);
@@ -62,7 +67,7 @@ public partial class OverviewViewModel : PageDataContext
 
         // Start backup
         if (backupInstantly && workload.Status == JobStatus.NotStarted)
-            HdpUtils.BackupWorkloadAsync(workload.Uuid);
+            await HdpUtils.BackupWorkloadAsync(workload.Uuid);
 
         // Returning null makes Navigation close the window instead of moving to another page.
         return null;

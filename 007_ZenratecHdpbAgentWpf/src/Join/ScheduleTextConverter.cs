@@ -81,11 +81,10 @@ internal class ScheduleTextConverter(dynamic schedule)
     {
         // This is shown as stored, unlike the one-off time, which is parsed and made local.
         var startAt = (string)schedule.repeat.startAt;
-        // Days are not part of the format, so only hours and minutes within a day are shown. For
-        // example, 90 minutes gives "01:30".
+        // Whole days count as hours, so 90 minutes gives "01:30" and a day gives "24:00".
         var time = TimeSpan.FromMinutes((int)schedule.repeat.interval);
 
-        return string.Format(Overview.Strings.Periodic, startAt, time.ToString("hh\\:mm"));
+        return string.Format(Overview.Strings.Periodic, startAt, $"{(int)time.TotalHours:00}:{time.Minutes:00}");
     }
 
     /// <summary>
