@@ -55,8 +55,8 @@ namespace Zenratec.Hdp.Timeback.Events
 
 		private DateTime GetLastUpTime()
 		{
-			var searcher = new ManagementObjectSearcher("SELECT LastBootUpTime FROM Win32_OperatingSystem");
-			var collection = searcher.Get();
+			using var searcher = new ManagementObjectSearcher("SELECT LastBootUpTime FROM Win32_OperatingSystem");
+			using var collection = searcher.Get();
 			foreach (ManagementBaseObject obj in collection)
 				return ManagementDateTimeConverter.ToDateTime(obj["LastBootUpTime"].ToString());
 

@@ -97,7 +97,7 @@ namespace Zenratec.Hdp.Timeback.Services
         /// </summary>
         public void SetNetworkAdapter(SetNetworkRequest request)
         {
-            ManagementObject networkObject = GetNetworkManagementObject(request.Caption);
+            using ManagementObject networkObject = GetNetworkManagementObject(request.Caption);
             //Static
             if (request.ConfigType.Equals("manual"))
             {
@@ -180,8 +180,8 @@ namespace Zenratec.Hdp.Timeback.Services
         /// </summary>
         private ManagementObject GetNetworkManagementObject(string caption)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = 'TRUE'");
-            ManagementObjectCollection results = searcher.Get();
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = 'TRUE'");
+            using ManagementObjectCollection results = searcher.Get();
 
             foreach (ManagementObject mo in results.Cast<ManagementObject>())
             {
@@ -189,6 +189,7 @@ namespace Zenratec.Hdp.Timeback.Services
                 {
                     return mo;
                 }
+                mo.Dispose();
             }
 
             // Reached when no enabled adapter has the given caption.
@@ -219,12 +220,14 @@ namespace Zenratec.Hdp.Timeback.Services
 
         private void GetSystemDrivers()
         {
-            ManagementObjectSearcher searcher =
+            using ManagementObjectSearcher searcher =
                 new ManagementObjectSearcher("SELECT * FROM Win32_SystemDriver");
+            using ManagementObjectCollection drivers = searcher.Get();
 
-            foreach (var driver in searcher.Get())
+            foreach (var driver in drivers)
             {
                 result.Add((string)driver["DisplayName"]);
+                driver.Dispose();
             }
         }
 

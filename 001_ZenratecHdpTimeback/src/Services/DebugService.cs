@@ -24,7 +24,8 @@ public class DebugService : IDebugService
 
     public async Task<string> CreateDebugReportAsync(string[] extraFolders)
     {
-        using var builder = new DebugReportBuilder(logger).AddVersionInfo().AddProgramDataLogs().AddUiLogs(extraFolders).AddBareosConfigs();
+        using var builder = new DebugReportBuilder(logger);
+        builder.AddVersionInfo().AddProgramDataLogs().AddUiLogs(extraFolders).AddBareosConfigs();
 
         builder.AddRegistryContent().
             AddSystemInfo().
@@ -245,7 +246,7 @@ partial class DebugReportBuilder : IDisposable
         logger.LogDebug("> Adding processes info.");
 
         var fileName = Path.Combine(dstDirName, "processes");
-        using var sw = new StreamWriter(File.OpenWrite(fileName));
+        using var sw = new StreamWriter(File.Create(fileName));
 
         sw.WriteLine($"{"ID",5}  Process name and path");
         sw.WriteLine($"{"--",5}  ---------------------");
@@ -260,6 +261,7 @@ partial class DebugReportBuilder : IDisposable
             catch (Exception) { }
 
             sw.WriteLine(info);
+            p.Dispose();
         }
 
         return this;
@@ -518,7 +520,7 @@ class EventLogsDumper
         }
 
         var fileName = Path.Combine(dstDirName, eventLogs[0].ProviderName);
-        var file = File.OpenWrite(fileName);
+        var file = File.Create(fileName);
 
         using var sw = new StreamWriter(file);
         foreach (var e in eventLogs)
@@ -529,6 +531,7 @@ class EventLogsDumper
             sw.WriteLine($"[{timeCreated}] [{level}] ({e.Id})");
             sw.WriteLine(e.FormatDescription());
             sw.WriteLine("\n-----------\n");
+            e.Dispose();
         }
     }
 
@@ -552,7 +555,7 @@ class FirewallRuleDumper
     public static void Dump(string dstDirName)
     {
         var path = Path.Combine(dstDirName, "firewall");
-        using var sw = new StreamWriter(File.OpenWrite(path));
+        using var sw = new StreamWriter(File.Create(path));
 
         foreach (var rule in FirewallUtils.GetFirewallRules())
         {

@@ -32,7 +32,7 @@ internal class RunUpdateManagerHelper
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        var process = new Process
+        using var process = new Process
         {
             StartInfo = info
         };

@@ -61,7 +61,8 @@ internal class DiskInfoUtil
     {
         List<DiskObject> result = [];
         using var diskSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
-        foreach (var obj in diskSearcher.Get())
+        using var disks = diskSearcher.Get();
+        foreach (var obj in disks)
         {
             var diskObject = new DiskObject(obj);
             result.Add(diskObject);
@@ -74,7 +75,8 @@ internal class DiskInfoUtil
     {
         Dictionary<DiskExtent, VolumeObject> result = [];
         using var volumeSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_Volume");
-        foreach (var obj in volumeSearcher.Get())
+        using var volumes = volumeSearcher.Get();
+        foreach (var obj in volumes)
         {
             var volumeObject = new VolumeObject(obj);
             DiskExtent diskExtent = volumeObject.GetDiskExtent();

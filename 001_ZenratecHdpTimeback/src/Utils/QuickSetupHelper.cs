@@ -46,12 +46,18 @@ internal abstract class QuickSetupHelper : IDisposable
         // Only the value 1 enables quick setup; a missing key or value reads as 0.
         int enableQuickSetup = key?.GetValue("EnableQuickSetup") as int? ?? 0;
         if (enableQuickSetup != 1)
+        {
+            key?.Dispose();
             return null;
+        }
 
         // A null key has already returned above, since it reads as 0, so key is non-null here.
         int status = key.GetValue("Status") as int? ?? 0;
         if (status == 1) // completed
+        {
+            key.Dispose();
             return null;
+        }
 
         return key;
     }

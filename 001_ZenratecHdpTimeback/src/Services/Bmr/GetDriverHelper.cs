@@ -19,11 +19,13 @@ class GetDriverHelper
 
     private void GetSystemDrivers()
     {
-        var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SystemDriver");
+        using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_SystemDriver");
+        using var items = searcher.Get();
 
-        foreach (var item in searcher.Get())
+        foreach (var item in items)
         {
             result.Add((string)item["DisplayName"]);
+            item.Dispose();
         }
     }
 

@@ -62,7 +62,7 @@ class EventLogsDumper
     {
         if (eventLogs.Count == 0) return;
 
-        using var sw = new StreamWriter(File.OpenWrite(Path.Combine(dstDirName, eventLogs[0].ProviderName)));
+        using var sw = new StreamWriter(File.Create(Path.Combine(dstDirName, eventLogs[0].ProviderName)));
         foreach (var record in eventLogs)
         {
             var time = record.TimeCreated?.ToString("yyyy-MM-dd HH:mm:ss");
@@ -70,6 +70,7 @@ class EventLogsDumper
             sw.WriteLine($"[{time}] [{level}] ({record.Id})");
             sw.WriteLine(record.FormatDescription());
             sw.WriteLine("\n-----------\n");
+            record.Dispose();
         }
     }
 

@@ -7,7 +7,7 @@ class FirewallRuleDumper
 {
     public static void Dump(string dstDirName)
     {
-        using var sw = new StreamWriter(File.OpenWrite(Path.Combine(dstDirName, "firewall")));
+        using var sw = new StreamWriter(File.Create(Path.Combine(dstDirName, "firewall")));
         
         foreach (var r in FirewallUtils.GetFirewallRules())
         {

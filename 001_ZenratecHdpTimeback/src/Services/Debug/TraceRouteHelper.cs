@@ -102,7 +102,7 @@ class TraceRouteHelper : IDisposable
                     hop.RoundTrips[i] = rtt;
                 }
 
-                targetReached = reply.Status == IPStatus.Success;
+                targetReached |= reply.Status == IPStatus.Success;
             }
             catch (PingException ex)
             {

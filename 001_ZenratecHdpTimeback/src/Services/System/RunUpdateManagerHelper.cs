@@ -21,7 +21,7 @@ internal class RunUpdateManagerHelper
     public int Run(string args)
     {
         var execDir = CopyProgramFolder();
-        var process = new Process
+        using var process = new Process
         {
             StartInfo = new ProcessStartInfo
             {
