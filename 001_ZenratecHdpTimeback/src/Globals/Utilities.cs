@@ -42,7 +42,7 @@ public static class Utilities
         return bytes;
     }
 
-    public static HttpClient GetHttpClient(bool verifySsl = false, int timeoutInSecond = 0, string token = "")
+    public static HttpClient GetHttpClient(bool verifySsl = true, int timeoutInSecond = 0, string token = "")
     {
         HttpClient httpClient;
 

@@ -13,7 +13,7 @@ namespace Zenratec.Hdp.Timeback.Utils
       public bool LogUrl { get; set; } = true;
       public string BearerToken { get; set; }
 
-      public bool VerifySsl { get; set; }
+      public bool VerifySsl { get; set; } = true;
 
       public HttpClient()
       {

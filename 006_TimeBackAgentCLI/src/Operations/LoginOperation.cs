@@ -1,5 +1,6 @@
 using System.Text;
 using Zenratec.Hdp.Timeback;
+using Zenratec.Hdp.Timeback.Database;
 using Zenratec.Hdp.Timeback.Models;
 using Zenratec.Hdp.Timeback.Services.Interfaces;
 
@@ -21,13 +22,15 @@ internal class LoginOperation : IOperation {
         var securityCode = ReadLine(optional: true);
         try {
             var hdpProxyService = Application.GetService<IHdpProxyService>();
+            using var db = new AppDbContext();
             hdpProxyService.Login(new HdpLoginRequest {
                 Url = url, Username = username, Password = password,
-                SecurityCode = securityCode, VerifySsl = false, Bmr = true
+                SecurityCode = securityCode, VerifySsl = db.HdpInfo.SingleOrDefault()?.VerifySsl ?? true, Bmr = true
             });
             Console.WriteLine("Logged in successfully.");
         } catch (Exception) {
             Console.Error.WriteLine("Failed to log in to HDP.");
+            throw;
         }
     }
 

@@ -12,7 +12,7 @@ public class HttpClient
 {
     public string? BearerToken { get; set; }
     public int Timeout { get; set; } = 60;
-    public bool VerifySsl { get; set; }
+    public bool VerifySsl { get; set; } = true;
 
     public HttpResponse Get(string url)
     {
