@@ -69,11 +69,15 @@ internal class WebApp(string[] args)
         // map controller rules
         app.MapControllers();
 
-        // start the web application asynchronously
-        _ = app.RunAsync();
+        // start the web application asynchronously (a failed start disposes the app's services)
+        var started = app.Lifetime.ApplicationStarted.WaitHandle;
+        var running = app.RunAsync();
 
-        // wait the web application to be ready
-        app.Lifetime.ApplicationStarted.WaitHandle.WaitOne();
+        // wait the web application to be ready; a failed start throws its error here
+        if (WaitHandle.WaitAny([started, ((IAsyncResult)running).AsyncWaitHandle]) == 1)
+        {
+            running.GetAwaiter().GetResult();
+        }
     }
 
     private WebApplication BuildApp()

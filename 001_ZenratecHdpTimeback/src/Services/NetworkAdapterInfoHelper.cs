@@ -104,9 +104,10 @@ internal partial class NetworkAdapterInfoHelper
         double val = bps;
         // Divides by 1000 until below 1000 or labels run out. Example: 2500000000 gives "2.5
         // Gbps"; the index stops at Gbps for larger values.
-        while (val >= 1000 && i++ < labels.Length - 1)
+        while (val >= 1000 && i < labels.Length - 1)
         {
             val /= 1000;
+            i++;
         }
         return val.ToString("0.#") + " " + labels[i];
     }

@@ -35,6 +35,7 @@ internal class RoutingRuleHelper
         catch (Exception ex)
         {
             il.LogWarning(ex, "Failed to add route.\n");
+            throw new RoutingRuleException(RoutingRuleError.Misc);
         }
     }
 
@@ -56,6 +57,7 @@ internal class RoutingRuleHelper
         catch (Exception ex)
         {
             il.LogWarning(ex, "Failed to delete route.\n");
+            throw new RoutingRuleException(RoutingRuleError.Misc);
         }
     }
 

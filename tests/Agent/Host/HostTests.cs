@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using Microsoft.EntityFrameworkCore;
 using Zenratec.Hdp.Timeback.Database;
 
@@ -19,6 +21,32 @@ public class HostTests(AgentHostFixture host)
             new HashSet<string> { "HdpInfo", "HdpBusinesses", "Registration", "HdpEventLog", "BackupEvent" });
         Assert.Empty(context.Database.GetPendingMigrations());
         Assert.Equal(256, new FileInfo(Path.Combine(host.DataFolder, "key_0")).Length);
+    }
+
+    [Fact]
+    public void StartOnAPortInUseEndsWithTheError()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var start = new ProcessStartInfo("dotnet", ["ZenratecHdpTimeback.dll"])
+        {
+            WorkingDirectory = AppContext.BaseDirectory,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            Environment =
+            {
+                ["ProgramData"] = Directory.CreateTempSubdirectory("timeback-").FullName,
+                ["Kestrel__Endpoints__Https__Url"] = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}",
+            },
+        };
+        using var process = Process.Start(start)!;
+        _ = process.StandardOutput.ReadToEndAsync();
+        var error = process.StandardError.ReadToEndAsync();
+
+        var exited = process.WaitForExit(TimeSpan.FromSeconds(30));
+        if (!exited) process.Kill(true);
+        Assert.True(exited);
+        Assert.Contains("address already in use", error.Result);
     }
 
     [Fact]

@@ -64,6 +64,15 @@ public class SystemRoutesTests(AgentHostFixture host)
         Assert.Equal(2, (int)JsonNode.Parse(await unreachable.Content.ReadAsStringAsync())!["status"]!);
     }
 
+    [Fact]
+    public async Task RoutingRules_FailedDeleteIsAnError()
+    {
+        var response = await host.CreateAuthorizedClient().DeleteAsync("routing-rules?destination=10.0.0.0/8");
+
+        Assert.Equal(HttpStatusCode.NotImplemented, response.StatusCode);
+        Assert.Contains("Unknown error occurred.", await response.Content.ReadAsStringAsync());
+    }
+
     [Theory]
     [InlineData("""{"year":2027,"month":4,"day":31,"hour":1,"minute":0}""", "un-representable")]
     [InlineData("""{"year":2027,"month":4}""", "missing required properties")]

@@ -60,7 +60,7 @@ internal partial class NetworkAdapterInfoHelper
         var prefix = 0;
 
         var speed = (double)bps;
-        while (speed >= 1000 && prefix++ < prefixes.Length - 1) speed /= 1000;
+        for (; speed >= 1000 && prefix < prefixes.Length - 1; prefix++) speed /= 1000;
 
         return $"{speed:0.#} {prefixes[prefix]}bps";
     }

@@ -42,7 +42,7 @@ internal class PowerStateHelper
             logger.LogInformation($"Set power state: '{state}'.");
 
             bool success;
-            if (state is PowerState.Sleep)
+            if (state is PowerState.KeepAwake)
             {
                 // With ES_CONTINUOUS the flags stay in force until the next call, so this keeps
                 // the system awake until another state is queued.

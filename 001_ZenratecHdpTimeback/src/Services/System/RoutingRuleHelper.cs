@@ -30,6 +30,7 @@ internal class RoutingRuleHelper
         catch (Exception e)
         {
             logger.LogWarning(e, "Failed to add route.\n");
+            throw new RoutingRuleException(RoutingRuleError.Misc);
         }
     }
 
@@ -46,6 +47,7 @@ internal class RoutingRuleHelper
         catch (Exception e)
         {
             logger.LogWarning(e, "Failed to delete route.\n");
+            throw new RoutingRuleException(RoutingRuleError.Misc);
         }
     }
 
