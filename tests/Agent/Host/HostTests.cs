@@ -24,7 +24,7 @@ public class HostTests(AgentHostFixture host)
     }
 
     [Fact]
-    public void StartOnAPortInUseEndsWithTheError()
+    public async Task StartOnAPortInUseEndsWithTheError()
     {
         using var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -46,7 +46,7 @@ public class HostTests(AgentHostFixture host)
         var exited = process.WaitForExit(TimeSpan.FromSeconds(30));
         if (!exited) process.Kill(true);
         Assert.True(exited);
-        Assert.Contains("address already in use", error.Result);
+        Assert.Contains("address already in use", await error);
     }
 
     [Fact]
