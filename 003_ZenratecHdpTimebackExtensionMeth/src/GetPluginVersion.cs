@@ -23,7 +23,7 @@ internal class GetPluginVersion : IMethod
     private string GetVersion()
     {
         var systemDrive = Environment.GetEnvironmentVariable("SystemDrive");
-        var client = Path.Combine(systemDrive, TimebackPluginFile);
+        var client = Path.Combine(systemDrive + @"\", TimebackPluginFile);
         if (!File.Exists(client))
         {
             logger.Warning("Dumper does not exist.");

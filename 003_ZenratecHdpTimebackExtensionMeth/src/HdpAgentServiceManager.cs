@@ -14,7 +14,7 @@ internal static class HdpAgentServiceManager
 
     public static void RemoveService()
     {
-        var service = GetService();
+        using var service = GetService();
         if (service == null)
         {
             return;
@@ -28,6 +28,7 @@ internal static class HdpAgentServiceManager
             try
             {
                 service.Stop();
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
             }
             catch (Exception e)
             {
@@ -94,7 +95,7 @@ internal static class HdpAgentServiceManager
 
     public static void StartService()
     {
-        var service = GetService();
+        using var service = GetService();
         if (service.Status == ServiceControllerStatus.Stopped)
         {
             logger.Info("Start HDP Agent service.");
@@ -105,6 +106,7 @@ internal static class HdpAgentServiceManager
             // If service status can't be controlled, stop and start it.
             logger.Warning($"Found unexpected service status: {service.Status}.");
             service.Stop();
+            service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
             service.Start();
         }
 

@@ -12,7 +12,7 @@ internal static class HdpAgentUtils
     private static readonly ILogger logger = LoggerFactory.GetLogger();
 
     public static string ProgramDir { get; } = Path.Combine(
-        Environment.GetEnvironmentVariable("SystemDrive"), "Program Files", "ZENRATEC", "HDP", "Agent");
+        Environment.GetEnvironmentVariable("SystemDrive") + @"\", "Program Files", "ZENRATEC", "HDP", "Agent");
 
     public static Version GetVersion()
     {

@@ -60,7 +60,8 @@ internal class Install : IMethod
         HdpAgentServiceManager.RemoveService();
         HdpAgentUtils.RemoveProgramFiles();
 
-        var downloadFile = Path.GetTempFileName() + ".zip";
+        var tempFile = Path.GetTempFileName();
+        var downloadFile = tempFile + ".zip";
         logger.Info($"Download HDP Agent package to '{downloadFile}'.");
         var client = new HttpClient
         {
@@ -79,6 +80,7 @@ internal class Install : IMethod
         finally
         {
             File.Delete(downloadFile);
+            File.Delete(tempFile);
         }
 
         HdpAgentServiceManager.InstallService();

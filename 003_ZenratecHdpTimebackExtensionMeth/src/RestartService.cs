@@ -19,7 +19,7 @@ internal class RestartService : IMethod
     {
         try
         {
-            var service = new ServiceController(name);
+            using var service = new ServiceController(name);
             if (service.Status != ServiceControllerStatus.Running)
             {
                 return;
@@ -27,6 +27,7 @@ internal class RestartService : IMethod
 
             logger.Info($"Stop {name} service.");
             service.Stop();
+            service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
         }
         catch (Exception e)
         {
@@ -36,7 +37,7 @@ internal class RestartService : IMethod
 
     private void StartService(string name)
     {
-        var service = new ServiceController(name);
+        using var service = new ServiceController(name);
         if (service.Status != ServiceControllerStatus.Running)
         {
             logger.Info($"Start {name} service.");

@@ -12,8 +12,11 @@ internal class WriteJobConfig : IMethod
     {
         var configArgs = JsonSerializer.Deserialize<Args>(args);
         logger.Info($"Write job config files for job: {configArgs.JobName}.");
-        var fullPath = Path.Combine(Environment.GetEnvironmentVariable("ProgramData"),
-            @"ZENRATEC\HDP\TimeBack\Plugin\Jobs\" + configArgs.JobName + @"\job.json");
+        var jobsPath = Path.GetFullPath(Path.Combine(Environment.GetEnvironmentVariable("ProgramData"),
+            @"ZENRATEC\HDP\TimeBack\Plugin\Jobs\"));
+        var fullPath = Path.GetFullPath(jobsPath + configArgs.JobName + @"\job.json");
+        if (!fullPath.StartsWith(jobsPath, StringComparison.Ordinal))
+            throw new InvocationException($"Invalid job name: {configArgs.JobName}.");
         var directory = Directory.GetParent(fullPath);
         if (!directory.Exists) directory.Create();
         File.WriteAllText(fullPath, Tools.Decode(configArgs.Content));

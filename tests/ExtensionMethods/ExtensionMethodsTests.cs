@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Text;
 using System.Text.Json;
 using Zenratec.Hdp.Timeback.ExtensionMethods;
 
@@ -15,6 +16,19 @@ public class ExtensionMethodsTests
             Environment.SetEnvironmentVariable("ProgramData", programData);
         }
         return programData;
+    }
+
+    [Fact]
+    public void WriteJobConfigWritesOnlyInsideTheJobsFolder()
+    {
+        var programData = ProgramData();
+        var method = Methods.GetMethod("write-job-config");
+        var content = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"a\":1}"));
+        Assert.Null(method.Invoke(JsonSerializer.Serialize(new { job_name = "job1", content })));
+        Assert.Equal("{\"a\":1}", File.ReadAllText(Path.Combine(programData, @"ZENRATEC\HDP\TimeBack\Plugin\Jobs\job1\job.json")));
+
+        Assert.Throws<InvocationException>(() => method.Invoke(JsonSerializer.Serialize(new { job_name = "/../job2", content })));
+        Assert.False(File.Exists(Path.Combine(programData, @"job2\job.json")));
     }
 
     private static (IDataReceiver Receiver, NamedPipeClientStream Pipe) StartJobStats(string jobId, bool connect = true)

@@ -19,7 +19,7 @@ internal static class HdpAgentServiceManager
     /// </summary>
     public static void RemoveService()
     {
-        var service = GetService();
+        using var service = GetService();
         if (service is null)
         {
             return;
@@ -31,9 +31,9 @@ internal static class HdpAgentServiceManager
             logger.Info("Stop HDP Agent service.");
             try
             {
-                // Stop only sends the request and does not wait, so the delete may run while the
-                // service is still stopping.
+                // Stop only sends the request, so wait for Stopped before the delete runs.
                 service.Stop();
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
             }
             catch (Exception e)
             {
@@ -104,7 +104,7 @@ internal static class HdpAgentServiceManager
     /// </summary>
     public static void StartService()
     {
-        var service = GetService()!;
+        using var service = GetService()!;
         if (service.Status == ServiceControllerStatus.Stopped)
         {
             logger.Info("Start HDP Agent service.");
@@ -113,8 +113,9 @@ internal static class HdpAgentServiceManager
         else if (service.Status != ServiceControllerStatus.Running)
         {
             logger.Warning($"Found unexpected service status: {service.Status}.");
-            // Stop followed at once by Start may fail if the service has not reached Stopped yet.
+            // Start fails unless the service has reached Stopped.
             service.Stop();
+            service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
             service.Start();
         }
 
