@@ -70,4 +70,15 @@ public class PacketDataParserTests
         Assert.Throws<FirmwareNotSupportException>(() => Parse(Reply(Record(0x02, new byte[] { 0x43, 0xFE, 0x07 }))));
         Assert.Empty(Parse(Reply(Record(0x02, Firmware))).Item2.NetworkAdapters);
     }
+
+    [Fact]
+    public void DropsAdaptersWithoutAnIpv4Address()
+    {
+        var (_, nas) = Parse(Reply(
+            Adapter("eth1", new byte[] { 1, 2, 3, 4, 5, 7 }, new byte[4]),
+            Adapter("eth0", new byte[] { 1, 2, 3, 4, 5, 6 }, new byte[] { 127, 0, 0, 9 })));
+
+        var adapter = Assert.Single(nas.NetworkAdapters);
+        Assert.Equal("eth0", adapter.DeviceName);
+    }
 }

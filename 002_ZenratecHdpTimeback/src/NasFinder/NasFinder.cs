@@ -20,13 +20,12 @@ public class NasFinder
         var nasInfoList = driver.Start();
 
         var cancelToken = cancelTokenSource.Token;
-        // The token is checked only between devices, because Take waits until the next device
-        // arrives.
+        // Take ends with the token, so Stop ends the wait for the next device.
         Task.Run(() =>
         {
             while (!cancelToken.IsCancellationRequested)
             {
-                var nasInfo = nasInfoList.Take();
+                var nasInfo = nasInfoList.Take(cancelToken);
                 NasFound?.Invoke(nasInfo);
             }
         }, cancelToken);
@@ -43,7 +42,7 @@ public class NasFinder
         }
         catch (Exception e)
         {
-            logger.Warning("Failed to stop broadcast.", e);
+            logger.Warning(e, "Failed to stop broadcast.");
         }
     }
 }

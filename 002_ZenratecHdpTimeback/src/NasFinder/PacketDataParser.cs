@@ -164,7 +164,7 @@ internal class PacketDataParser
         var mac = BitConverter.ToString(macBytes).Replace("-", ":");
 
         var ipv4Bytes = data.Skip(35).Take(4).ToArray();
-        var ipv4 = new IPAddress(ipv4Bytes).ToString();
+        var ipv4 = ipv4Bytes.All(x => x == 0) ? "" : new IPAddress(ipv4Bytes).ToString();
 
         adapterDict[ifname] = new NetworkAdapter(ifname, mac, ipv4);
     }
