@@ -72,14 +72,14 @@ internal partial class AdkToolExecutor
         }
     }
 
-    public void WaitForExit(TimeSpan timeout)
+    public void WaitForExit(TimeSpan timeout, bool abort = true)
     {
         // Returns at once after Execute has finished and disposed the process.
         if (isCompleted) return;
 
         if (!process.WaitForExit(timeout))
         {
-            Abort();
+            if (abort) Abort();
             throw new TimeoutException("Process timed out.");
         }
 
@@ -115,7 +115,10 @@ internal partial class AdkToolExecutor
             // output.
             if (!string.IsNullOrEmpty(e.Data) && !ProgressPattern().Match(e.Data).Success)
             {
-                output.AppendLine(e.Data);
+                lock (output)
+                {
+                    output.AppendLine(e.Data);
+                }
             }
         }
         catch (Exception ex)

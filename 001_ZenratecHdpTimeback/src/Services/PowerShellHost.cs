@@ -158,6 +158,10 @@ internal class PowerShellHost : IDisposable
     private async Task<PowerShellResult> ReceiveOutput()
     {
         var output = new StringBuilder();
+        // Standard error is read while standard output is, so a command writing much error text
+        // never blocks on a full pipe.
+        var errors = new StringBuilder();
+        var errorTask = ReceiveErrors();
 
         // Standard output
         bool success;
@@ -180,23 +184,28 @@ internal class PowerShellHost : IDisposable
             }
         }
 
-        // Standard error
-        while (true)
-        {
-            var line = await process.StandardError.ReadLineAsync() ?? throw new InvalidOperationException("Reached EOF.");
-            if (line.Contains(endOfOutput))
-            {
-                break;
-            }
-
-            output.AppendLine(line);
-        }
-
+        await errorTask;
+        output.Append(errors);
         return new()
         {
             Success = success,
             Output = output.ToString().Trim(),
         };
+
+        // Standard error
+        async Task ReceiveErrors()
+        {
+            while (true)
+            {
+                var line = await process.StandardError.ReadLineAsync() ?? throw new InvalidOperationException("Reached EOF.");
+                if (line.Contains(endOfOutput))
+                {
+                    break;
+                }
+
+                errors.AppendLine(line);
+            }
+        }
     }
 
     /// <summary>

@@ -57,7 +57,7 @@ internal class PowerShellHostPool
         await semaphore.WaitAsync();
         try
         {
-            activeRequestCount++;
+            Interlocked.Increment(ref activeRequestCount);
         }
         finally
         {
@@ -67,19 +67,18 @@ internal class PowerShellHostPool
         try
         {
             // Hosts that died while pooled are dropped and the loop asks again; each dropped dead
-            // host still holds its counter token.
+            // host frees its counter token so a replacement can be created.
             PowerShellHost? host;
-            do
+            while (!(host = await GetHost()).Usable)
             {
-                host = await GetHost();
+                counter.TryTake(out _);
             }
-            while (!host.Usable);
             return host;
         }
         catch (Exception)
         {
             // Undoes the increment so a failed acquire does not block maintenance forever.
-            activeRequestCount--;
+            Interlocked.Decrement(ref activeRequestCount);
             throw;
         }
     }
@@ -93,7 +92,7 @@ internal class PowerShellHostPool
     public void Release(PowerShellHost host)
     {
         // The host goes back even if it has exited; Acquire and maintenance skip dead hosts later.
-        activeRequestCount--;
+        Interlocked.Decrement(ref activeRequestCount);
         _ = pool.TryAdd(host);
     }
 

@@ -89,13 +89,14 @@ internal class MediaCreationTaskRunner
             return false;
         }
 
-        logger.LogInformation("Stop '" + currentStep!.Name + "'.");
+        // Running is set before the first step is, so currentStep can still be null here.
+        logger.LogInformation("Stop '" + currentStep?.Name + "'.");
         try
         {
             status = Status.Canceling;
             // Stop either kills the step's process or waits for it, so Run sees the failure and
             // returns without error.
-            currentStep.Stop();
+            currentStep?.Stop();
         }
         catch (Exception e)
         {
@@ -550,8 +551,8 @@ internal class UnmountImageStep : MediaCreationStep
 
     public override void Stop()
     {
-        // Stop only waits up to 30 seconds for the commit to finish.
-        executor?.WaitForExit(TimeSpan.FromSeconds(30));
+        // Stop only waits up to 30 seconds for the commit to finish, and never kills it.
+        executor?.WaitForExit(TimeSpan.FromSeconds(30), false);
     }
 }
 
@@ -876,7 +877,7 @@ internal partial class AdkToolExecutor
         }
     }
 
-    public void WaitForExit(TimeSpan timeout)
+    public void WaitForExit(TimeSpan timeout, bool abort = true)
     {
         if (isCompleted)
         {
@@ -885,7 +886,11 @@ internal partial class AdkToolExecutor
 
         if (process.WaitForExit(timeout) is false)
         {
-            Abort();
+            if (abort)
+            {
+                Abort();
+            }
+
             throw new TimeoutException("Process timed out.");
         }
 
@@ -908,7 +913,10 @@ internal partial class AdkToolExecutor
             // Skips empty lines and progress lines such as "[==== 50.0% ====]".
             if (!string.IsNullOrEmpty(e.Data) && ProgressPattern().Match(e.Data).Success is false)
             {
-                output.AppendLine(e.Data);
+                lock (output)
+                {
+                    output.AppendLine(e.Data);
+                }
             }
         }
         catch (Exception ex)

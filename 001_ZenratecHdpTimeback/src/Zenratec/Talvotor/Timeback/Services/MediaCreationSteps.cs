@@ -335,11 +335,11 @@ namespace Zenratec.Talvotor.Timeback.Services
 
         /// <summary>
         /// Aborting a commit could leave the image broken, so Stop only waits up to 30 seconds for
-        /// it.
+        /// it, and never kills it.
         /// </summary>
         public override void Stop()
         {
-            executor?.WaitForExit(TimeSpan.FromSeconds(30));
+            executor?.WaitForExit(TimeSpan.FromSeconds(30), false);
         }
     }
 

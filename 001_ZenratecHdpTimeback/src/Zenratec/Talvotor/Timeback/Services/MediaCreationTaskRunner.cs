@@ -90,11 +90,11 @@ namespace Zenratec.Talvotor.Timeback.Services
             }
             // Running is set before the first step is assigned, so currentStep can still be null
             // for a brief moment.
-            logger.LogInformation("Stop '" + currentStep!.Name + "'.");
+            logger.LogInformation("Stop '" + currentStep?.Name + "'.");
             try
             {
                 status = Status.Canceling;
-                currentStep!.Stop();
+                currentStep?.Stop();
             }
             catch (Exception e)
             {
@@ -116,8 +116,8 @@ namespace Zenratec.Talvotor.Timeback.Services
                 Status.Pending   => new MediaCreationStatus { Status = 1, Percentage = 0 },
                 Status.Running   => new MediaCreationStatus {
                     Status      = 2,
-                    Percentage  = (int) (currentStep!.Progress * 100),
-                    Detail      = currentStep.DisplayMessage,
+                    Percentage  = (int) ((currentStep?.Progress ?? 0) * 100),
+                    Detail      = currentStep?.DisplayMessage,
                 },
                 Status.Success   => new MediaCreationStatus { Status = 3, Percentage = 100 },
                 Status.Error     => new MediaCreationStatus { Status = 4 },
