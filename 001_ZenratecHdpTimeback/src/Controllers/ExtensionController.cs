@@ -39,12 +39,13 @@ public class ExtensionController : ControllerBase
         try
         {
             IMethod method = Methods.GetMethod(request.Name);
+            IAsynchronousMethod? asyncMethod = request.Async ? (IAsynchronousMethod)method : null;
             // The method runs on the thread pool and writes into the captured result, which is
             // read only after the task has been waited on.
             Task<string?> t = Task.Run(() => result = method.Invoke(request.Args));
             // In async mode the caller gets 202 at once and the outcome is reported later through
-            // PostResult, so the method must implement IAsynchronousMethod or the cast below
-            // throws and is caught by the generic handler.
+            // PostResult, so the method must implement IAsynchronousMethod or the cast above
+            // throws before the method starts and is caught by the generic handler.
             if (request.Async)
             {
                 // This background task is not awaited, so its exceptions are handled entirely
@@ -68,17 +69,17 @@ public class ExtensionController : ControllerBase
                             t.Wait();
                         }
 
-                        ((IAsynchronousMethod)method).PostResult(true, result);
+                        asyncMethod!.PostResult(true, result);
                     }
                     catch (TimeoutException e)
                     {
                         _logger.LogWarning(e, "Async method timed out.");
-                        ((IAsynchronousMethod)method).PostResult(false, null);
+                        asyncMethod!.PostResult(false, null);
                     }
                     catch (Exception e)
                     {
                         _logger.LogError(e, "Async method exception occurred.");
-                        ((IAsynchronousMethod)method).PostResult(false, null);
+                        asyncMethod!.PostResult(false, null);
                     }
                 });
                 return Accepted();

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
@@ -87,7 +88,7 @@ public class ConnectionMonitorService : IConnectionMonitorService
             }
 
             return StatusChangedTargets;
-        }, Scheduler.Default);
+        }, Scheduler.Default).Finally(ping.Dispose);
     }
 
     internal class Target(string ip, Handler dHandler, Handler rHandler)
@@ -104,7 +105,7 @@ public class ConnectionMonitorService : IConnectionMonitorService
 
     private readonly ILogger<ConnectionMonitorService> logger;
 
-    private readonly IDictionary<string, Target> targets = new Dictionary<string, Target>();
+    private readonly IDictionary<string, Target> targets = new ConcurrentDictionary<string, Target>();
 
     private IDisposable? unsubscriber;
     private bool running;

@@ -48,22 +48,22 @@ internal class UploadTask
 
     public async Task RunAsync()
     {
-        var header = await ReadHeaderAsync<UploadTaskHeader>();
-        TaskId = header.TaskId;
-
-        RotateLogFiles();
-        logger = CreateLogger(LogFilePath);
-
         try
         {
+            var header = await ReadHeaderAsync<UploadTaskHeader>();
+            TaskId = header.TaskId;
+
+            RotateLogFiles();
+            logger = CreateLogger(LogFilePath);
+
             logger.Info("Upload task started. Task ID: '" + TaskId + "'.");
             await ReceiveFilesAsync(header);
         }
-        catch (EndOfStreamException)
+        catch (EndOfStreamException) when (logger is not null)
         {
             logger.Info("Upload task completed.");
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (logger is not null)
         {
             logger.Info("Upload task canceled.");
         }
@@ -108,6 +108,7 @@ internal class UploadTask
                 catch (Exception ex)
                 {
                     logger.Error("Failed to create directory '" + path + "'.", ex);
+                    HasErrors = true;
                 }
 
                 continue;

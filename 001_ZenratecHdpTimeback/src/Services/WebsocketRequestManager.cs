@@ -63,7 +63,7 @@ internal class WebsocketRequestManager
     [MethodImpl(MethodImplOptions.Synchronized)]
     public WebsocketMethodInvocationRequest GetRequest(string ticketId)
     {
-        if (this.ticketMap.Remove(ticketId, out var ticket))
+        if (this.ticketMap.Remove(ticketId, out var ticket) && (DateTime.Now - ticket.CreationTime).TotalMinutes <= 10)
         {
             return ticket.Request;
         }

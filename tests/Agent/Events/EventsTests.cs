@@ -122,6 +122,21 @@ public class EventsTests(AgentHostFixture host)
     }
 
     [Fact]
+    public async Task UploadAfterAFailedUploadDoesNotWaitForIt()
+    {
+        var body = new MemoryStream();
+        WriteHeader(body, new { task_id = "task-2", upload_path = Directory.CreateTempSubdirectory().FullName, chunk_size = 4 });
+        var client = host.CreateAuthorizedClient();
+
+        // Each upload fails here at CreateLogger's HKLM read; the next one must still run.
+        for (var i = 0; i < 2; i++)
+        {
+            var response = await client.PostAsync("upload", new ByteArrayContent(body.ToArray())).WaitAsync(Timeout);
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task WriteJobConfigRunsSynchronously()
     {
         var response = await InvokeAsync("write-job-config",
@@ -158,6 +173,16 @@ public class EventsTests(AgentHostFixture host)
         var result = JsonDocument.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync()).RootElement;
         Assert.False(result.GetProperty("success").GetBoolean());
         context.Response.Close();
+    }
+
+    [Fact]
+    public async Task AsyncRequestForAMethodWithoutCallbackIsAFailedResult()
+    {
+        var response = await InvokeAsync("write-job-config", new { job_name = "async-job", content = Convert.ToBase64String("{}"u8.ToArray()) }, async: true);
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.False((await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("success").GetBoolean());
+        Assert.False(File.Exists(JobConfigPath("async-job")));
     }
 
     [Fact]

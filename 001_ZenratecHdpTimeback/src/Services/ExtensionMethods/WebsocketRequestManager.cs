@@ -52,7 +52,7 @@ internal class WebsocketRequestManager(ILogger logger)
     {
         // A ticket is removed when it is read, so each ticket can be redeemed once. A second
         // lookup throws.
-        if (this.ticketMap.Remove(ticketId, out WebsocketRequestTicket? ticket))
+        if (this.ticketMap.Remove(ticketId, out WebsocketRequestTicket? ticket) && (DateTime.Now - ticket.CreationTime).TotalMinutes <= 10)
         {
             return ticket.Request;
         }

@@ -35,7 +35,7 @@ internal class LocalWebSocketHandler
             {
                 var message = BitConverter.GetBytes((int)e);
                 webSocket!.SendAsync(new ArraySegment<byte>(message), WebSocketMessageType.Binary, true,
-                    CancellationToken.None);
+                    CancellationToken.None).Wait();
             }
             catch (Exception ex)
             {
@@ -46,7 +46,7 @@ internal class LocalWebSocketHandler
 
     public void PushEvent(HdpEvent e)
     {
-        if (webSocket == null)
+        if (webSocket?.State != WebSocketState.Open)
         {
             logger.LogInformation($"Discarded event {e}. No active connection.");
             return;

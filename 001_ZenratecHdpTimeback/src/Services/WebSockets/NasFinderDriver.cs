@@ -70,7 +70,7 @@ internal class NasFinderDriver
         var json = JsonSerializer.Serialize(nas, jsonOptions);
         var message = Encoding.UTF8.GetBytes(json);
         webSocket.SendAsync(new ArraySegment<byte>(message, 0, message.Length), WebSocketMessageType.Text, true,
-            CancellationToken.None);
+            CancellationToken.None).Wait();
     }
 
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(60);
