@@ -27,6 +27,8 @@ internal class WebsocketRequestTicket
     public DateTime CreationTime { get; }
 
     public WebsocketMethodInvocationRequest Request { get; }
+
+    public bool IsExpired(DateTime now) => (now - this.CreationTime).TotalMinutes > 10;
 }
 
 internal class WebsocketRequestManager
@@ -48,7 +50,7 @@ internal class WebsocketRequestManager
         // Remove expired tickets.
         foreach (var ticket in this.ticketMap.Values)
         {
-            if ((now - ticket.CreationTime).TotalMinutes > 10)
+            if (ticket.IsExpired(now))
             {
                 this.logger.LogWarning("Ticket " + ticket.Id + " has expired.");
                 this.ticketMap.Remove(ticket.Id);
@@ -63,7 +65,7 @@ internal class WebsocketRequestManager
     [MethodImpl(MethodImplOptions.Synchronized)]
     public WebsocketMethodInvocationRequest GetRequest(string ticketId)
     {
-        if (this.ticketMap.Remove(ticketId, out var ticket) && (DateTime.Now - ticket.CreationTime).TotalMinutes <= 10)
+        if (this.ticketMap.Remove(ticketId, out var ticket) && !ticket.IsExpired(DateTime.Now))
         {
             return ticket.Request;
         }

@@ -29,7 +29,7 @@ internal class WebsocketRequestManager(ILogger logger)
         foreach (var ticket in this.ticketMap.Values)
         {
             // Tickets older than 10 minutes are dropped.
-            if ((now - ticket.CreationTime).TotalMinutes > 10)
+            if (ticket.IsExpired(now))
             {
                 logger.LogWarning("Ticket " + ticket.Id + " has expired.");
                 this.ticketMap.Remove(ticket.Id);
@@ -52,7 +52,7 @@ internal class WebsocketRequestManager(ILogger logger)
     {
         // A ticket is removed when it is read, so each ticket can be redeemed once. A second
         // lookup throws.
-        if (this.ticketMap.Remove(ticketId, out WebsocketRequestTicket? ticket) && (DateTime.Now - ticket.CreationTime).TotalMinutes <= 10)
+        if (this.ticketMap.Remove(ticketId, out WebsocketRequestTicket? ticket) && !ticket.IsExpired(DateTime.Now))
         {
             return ticket.Request;
         }

@@ -34,4 +34,9 @@ internal class WebsocketRequestTicket
     /// Gets the websocket request.
     /// </summary>
     public WebsocketMethodInvocationRequest Request { get; }
+
+    /// <summary>
+    /// Gets whether the ticket is older than 10 minutes at <paramref name="now"/>.
+    /// </summary>
+    public bool IsExpired(DateTime now) => (now - this.CreationTime).TotalMinutes > 10;
 }
