@@ -1,5 +1,5 @@
 // Stand-in for SharpVectors' SvgViewbox (SharpVectors.Converters), which no package registry here
-// serves. It is compiled into 007 (HDP for Business Agent) so that Controls/SvgImage.cs builds: a
+// serves. It is compiled into the tray app (HDP for Business Agent) so that Controls/SvgImage.cs builds: a
 // plain Viewbox that holds the SVG Source and AppName that the app sets, and renders no SVG.
 using System.Windows;
 using System.Windows.Controls;

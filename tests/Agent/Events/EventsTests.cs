@@ -270,7 +270,7 @@ public class EventsTests(AgentHostFixture host)
     {
         using var ws = await ConnectAsync("local/nas-devices", JwtRole.Local);
 
-        // 002's LogManager reads HKLM, so the driver fails and the socket is dropped (the agent goes on).
+        // The NAS finder's LogManager reads HKLM, so the driver fails and the socket is dropped (the agent goes on).
         await Assert.ThrowsAsync<IOException>(() => ws.ReceiveAsync(new byte[1024], Timeout));
     }
 
