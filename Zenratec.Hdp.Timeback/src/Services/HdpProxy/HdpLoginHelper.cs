@@ -61,14 +61,14 @@ internal class HdpLoginHelper(ILogger<HdpProxyService> logger, HdpLoginRequest r
     {
         var client = new HttpClient { VerifySsl = request.VerifySsl };
         var url = request.Url + "/vmbackup/api/v1/auth/login";
-        var dataTo = JsonSerializer.Serialize(new
+        var payload = JsonSerializer.Serialize(new
         {
             username = request.Username,
             password = request.Password,
             securityCode = request.SecurityCode,
             ntlmType = request.Bmr ? 0 : 2
         });
-        return client.Post(url, dataTo);
+        return client.Post(url, payload);
     }
 
     private void SaveResponse(HdpAccessTokenPair tokenPair)

@@ -111,8 +111,8 @@ internal class UpdateNasInfoHelper(ILogger logger, UpdateHdpInfoRequest request)
             VerifySsl = verifySsl
         };
         var url = request.Url + "/vmbackup/api/v1/auth/refresh";
-        var dataTo = JsonSerializer.Serialize(new { access_token = request.AccessToken });
-        var response = client.Post(url, dataTo);
+        var payload = JsonSerializer.Serialize(new { access_token = request.AccessToken });
+        var response = client.Post(url, payload);
         if (!response.IsSuccess)
         {
             logger.LogError(response.ToString());
