@@ -50,11 +50,11 @@ internal class WebsocketMethodHandler(WebSocket webSocket, ILogger logger)
         logger.LogInformation($"Invoke websocket method '{request.Name}'.");
         logger.LogDebug(request.Args);
         var method = WebsocketMethods.GetMethod(request.Name);
-        var dr = method.Invoke(request.Args);
+        var receiver = method.Invoke(request.Args);
         string data = default!;
         // Each chunk must be acknowledged before the next one is sent. A missing ack ends the
         // invocation early, and the completion line is then not logged.
-        while (dr.ReceiveData(ref data))
+        while (receiver.ReceiveData(ref data))
         {
             SendData(data);
             if (!ReceiveAck())
