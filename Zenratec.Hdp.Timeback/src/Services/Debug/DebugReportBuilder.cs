@@ -189,23 +189,22 @@ namespace Zenratec.Hdp.Timeback.Services.Debug
         {
             logger.LogDebug("> Adding network info.");
 
-            var dstFolder = System.IO.Path.Combine(dstDirName, "netstat");
-            // Each tool's output is written to a plain file named after the tool; the variable
-            // holds a file path despite its name.
-            var cr = new Executor("netstat.exe", "-a -n -o").Execute();
-            System.IO.File.WriteAllText(dstFolder, cr.Output);
+            var fileName = System.IO.Path.Combine(dstDirName, "netstat");
+            // Each tool's output is written to a plain file named after the tool.
+            var result = new Executor("netstat.exe", "-a -n -o").Execute();
+            System.IO.File.WriteAllText(fileName, result.Output);
 
-            dstFolder = System.IO.Path.Combine(dstDirName, "netsh");
-            cr = new Executor("netsh.exe", "interface ipv4 show excludedportrange protocol=tcp").Execute();
-            System.IO.File.WriteAllText(dstFolder, cr.Output);
+            fileName = System.IO.Path.Combine(dstDirName, "netsh");
+            result = new Executor("netsh.exe", "interface ipv4 show excludedportrange protocol=tcp").Execute();
+            System.IO.File.WriteAllText(fileName, result.Output);
 
-            dstFolder = System.IO.Path.Combine(dstDirName, "ipconfig");
-            cr = new Executor("ipconfig.exe", "/all").Execute();
-            System.IO.File.WriteAllText(dstFolder, cr.Output);
+            fileName = System.IO.Path.Combine(dstDirName, "ipconfig");
+            result = new Executor("ipconfig.exe", "/all").Execute();
+            System.IO.File.WriteAllText(fileName, result.Output);
 
-            dstFolder = System.IO.Path.Combine(dstDirName, "route");
-            cr = new Executor("route.exe", "print /4").Execute();
-            System.IO.File.WriteAllText(dstFolder, cr.Output);
+            fileName = System.IO.Path.Combine(dstDirName, "route");
+            result = new Executor("route.exe", "print /4").Execute();
+            System.IO.File.WriteAllText(fileName, result.Output);
 
             return this;
         }

@@ -45,12 +45,12 @@ class EventLogsDumper
 
     private List<EventLogRecord> QueryEventLogs(string source)
     {
-        var s = DateTime.Now.AddMonths(-3).Date.ToString("yyyy-MM-ddTHH:mm:ss");
-        var q = new EventLogQuery(eventLogName, PathType.LogName, $"*[System/Provider/@Name='{source}' and" +
-                 $" System/TimeCreated/@SystemTime>='{s}']");
+        var dateStr = DateTime.Now.AddMonths(-3).Date.ToString("yyyy-MM-ddTHH:mm:ss");
+        var eventQuery = new EventLogQuery(eventLogName, PathType.LogName, $"*[System/Provider/@Name='{source}' and" +
+                 $" System/TimeCreated/@SystemTime>='{dateStr}']");
         var eventLogs = new List<EventLogRecord>();
 
-        using var reader = new EventLogReader(q);
+        using var reader = new EventLogReader(eventQuery);
         while (reader.ReadEvent() is EventLogRecord record)
         {
             eventLogs.Add(record);

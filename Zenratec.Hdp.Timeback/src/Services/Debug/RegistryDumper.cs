@@ -17,9 +17,9 @@ namespace Zenratec.Hdp.Timeback.Services.Debug
             // instead of the WOW6432Node copy.
             using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
-                using (RegistryKey keyAutorun = hklm.OpenSubKey(keyName))
+                using (RegistryKey subKey = hklm.OpenSubKey(keyName))
                 {
-                    CollectResult(keyAutorun);
+                    CollectResult(subKey);
                     return result.ToString();
                 }
             }
@@ -35,12 +35,12 @@ namespace Zenratec.Hdp.Timeback.Services.Debug
 
             result.AppendLine($"[{key.Name}]");
 
-            var keyNames = key.GetValueNames();
-            foreach (var keyName in keyNames)
+            var valueNames = key.GetValueNames();
+            foreach (var name in valueNames)
             {
-                var value = key.GetValue(keyName);
+                var value = key.GetValue(name);
                 // Names are left-aligned to 15 characters so the colons line up for short names.
-                result.AppendLine($"{keyName,-15} : {value}");
+                result.AppendLine($"{name,-15} : {value}");
             }
             result.AppendLine();
 
