@@ -179,14 +179,14 @@ namespace Zenratec.Hdp.Timeback.Services
         {
             try
             {
-                var product = new Version(FileVersionInfo.GetVersionInfo(fileName).ProductVersion);
+                var version = new Version(FileVersionInfo.GetVersionInfo(fileName).ProductVersion);
                 // On 24H2 and later a newer kit is required, e.g. 10.0.26100.1 counts as not ready
                 // there but ready on older systems.
                 if (OS.Version >= Utils.Windows.WindowsVersions.V24H2)
                 {
-                    return product >= new Version("10.0.26100.2454");
+                    return version >= new Version("10.0.26100.2454");
                 }
-                return product >= new Version("10.0.19041.1");
+                return version >= new Version("10.0.19041.1");
             }
             catch (FileNotFoundException)
             {
@@ -254,19 +254,19 @@ namespace Zenratec.Hdp.Timeback.Services
                 default:
                     throw new ArgumentException(component);
             }
-            string[] id = new string[2];
+            string[] ids = new string[2];
             // The link ids differ by OS version to match the version check in AdkStatusChecker.
             if (OS.Version >= Utils.Windows.WindowsVersions.V24H2)
             {
-                id[0] = "2289980";
-                id[1] = "2289981";
+                ids[0] = "2289980";
+                ids[1] = "2289981";
             }
             else
             {
-                id[0] = "2120254";
-                id[1] = "2120253";
+                ids[0] = "2120254";
+                ids[1] = "2120253";
             }
-            return "https://go.microsoft.com/fwlink/?linkid=" + id[index];
+            return "https://go.microsoft.com/fwlink/?linkid=" + ids[index];
         }
     }
 }
