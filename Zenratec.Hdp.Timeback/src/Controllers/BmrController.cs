@@ -1,159 +1,145 @@
-using Zenratec.Hdp.Timeback.Models;
-using Zenratec.Hdp.Timeback.Services.Interfaces;
-
+using System.IO;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
+using Zenratec.Hdp.Timeback.Models;
+using Zenratec.Hdp.Timeback.Services.Interfaces;
 
-namespace Zenratec.Hdp.Timeback.Controllers
+namespace Zenratec.Hdp.Timeback.Controllers;
+
+/// <summary>
+/// Every endpoint here requires the Local role.
+/// </summary>
+[ApiController]
+[Authorize(Roles = Roles.Local)]
+[Route("bmr")]
+[Produces("application/json")]
+public class BmrController : ControllerBase
 {
-    /// <summary>
-    /// Every endpoint here requires a Local-role token.
-    /// </summary>
-    [ApiController]
-    [Authorize(Roles = "Local")]
-    [Route("bmr")]
-    [Produces("application/json")]
-    public class BmrController : ControllerBase
+    private ILogger<BmrController> logger;
+    private IBmrService bmrService;
+
+    public BmrController(ILogger<BmrController> logger, IBmrService bmrService)
     {
-        private ILogger<BmrController> _logger;
-        private IBmrService _service;
+        this.logger = logger;
+        this.bmrService = bmrService;
+    }
 
-        public BmrController(ILogger<BmrController> logger, IBmrService bmrService)
+    // ===== GET bmr/version =====
+    //
+    [HttpGet("version")]
+    public IActionResult GetVersionInfo()
+    {
+        var versionInfo = bmrService.GetVersion();
+        return Ok(versionInfo);
+    }
+
+    // ===== GET bmr/drivers =====
+    //
+    [HttpGet]
+    [Route("drivers")]
+    public IActionResult GetDrivers()
+    {
+        try
         {
-            _logger = logger;
-            _service = bmrService;
+            var drivers = bmrService.GetDrivers();
+            return Ok(new { Drivers = drivers });
+        }
+        catch (Exception ex)
+        {
+            // Internal failures are logged and sent back with an empty error body.
+            logger.LogError(ex.ToString());
+            return StatusCode(500, new ErrorResponse());
+        }
+    }
+
+    // ===== POST bmr/drivers/install =====
+    //
+    [HttpPost]
+    [Route("drivers/install")]
+    public IActionResult InstallDriver(InstallDriverRequest request)
+    {
+        try
+        {
+            // A missing INF file is a 400, a BmrException is a 501 with its code, and anything
+            // else is a 500.
+            bmrService.InstallDriver(request.InfPath);
+            return NoContent();
+        }
+        catch (FileNotFoundException ex)
+        {
+            logger.LogError(ex.ToString());
+            return BadRequest(new ErrorResponse() { Error = { Message = "No such file." } });
+        }
+        catch (BmrException ex)
+        {
+            logger.LogError(ex.ToString());
+            return StatusCode(501, new ErrorResponse() { Error = { Code = ex.Code, Message = ex.Message } });
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex.ToString());
+            return StatusCode(500, new ErrorResponse());
+        }
+    }
+
+    // ===== POST bmr/wpeutil =====
+    //
+    [HttpPost]
+    [Route("wpeutil")]
+    public IActionResult ExecuteWpeutil(WpeUtilRequest request)
+    {
+        var operation = request.Operation;
+        // Only the exact lowercase strings "reboot" and "shutdown" pass; a null operation throws
+        // before the try block and is not answered with 400.
+        if (!operation.Equals("reboot") && !operation.Equals("shutdown"))
+        {
+            return BadRequest(new ErrorResponse() { Error = { Message = "Invalid operation." } });
         }
 
-        [HttpGet("version")]
-        public IActionResult GetVersionInfo()
+        try
         {
-            // Unlike the other actions, this call is not wrapped, so its exceptions leave the
-            // action unhandled.
-            VersionInfo info = _service.GetVersion();
-            return Ok(info);
+            bmrService.ExecuteWpeutil(operation);
+            return NoContent();
         }
-
-        [HttpGet]
-        [Route("drivers")]
-        public IActionResult GetDrivers()
+        catch (BmrException ex)
         {
-            try
+            var response = new ErrorResponse()
             {
-                DriverInfo[] drivers = _service.GetDrivers();
-                // The array is wrapped so the JSON body is an object with a "drivers" property.
-                return Ok(new
-                {
-                    drivers
-                });
-            }
-            catch (Exception e)
-            {
-                // The details go only to the log, and the client receives a default ErrorResponse.
-                _logger.LogError(e.ToString());
-                return StatusCode(500, new ErrorResponse());
-            }
+                Error = new ErrorResponse.ErrorModel() { Code = ex.Code, Message = ex.Message }
+            };
+            return StatusCode(500, response);
         }
-
-
-        [HttpPost]
-        [Route("drivers/install")]
-        public IActionResult InstallDriver(InstallDriverRequest request)
+        catch (Exception ex)
         {
-            try
-            {
-                _service.InstallDriver(request.InfPath);
-                return NoContent();
-            }
-            catch (FileNotFoundException e)
-            {
-                _logger.LogError(e.ToString());
-                return BadRequest(new ErrorResponse
-                {
-                    Error = { Message = "No such file." }
-                });
-            }
-            catch (BmrException e)
-            {
-                _logger.LogError(e.ToString());
-                return StatusCode(501, new ErrorResponse
-                {
-                    Error = { Code = e.Code, Message = e.Message }
-                });
-            }
-            catch (Exception e)
-            {
-                _logger.LogError(e.ToString());
-                return StatusCode(500, new ErrorResponse());
-            }
+            logger.LogError(ex.ToString());
+            return StatusCode(500, new ErrorResponse());
         }
+    }
 
-        [HttpPost]
-        [Route("wpeutil")]
-        public IActionResult ExecuteWpeutil(WpeUtilRequest request)
+    // ===== POST bmr/network-adapters/configure =====
+    //
+    [HttpPost]
+    [Route("network-adapters/configure")]
+    public IActionResult SetNetworkAdapter(SetNetworkRequest request)
+    {
+        try
         {
-            var operation = request.Operation;
-            // The comparison is ordinal and case-sensitive, so only exactly "reboot" or "shutdown"
-            // reaches wpeutil.
-            if (!operation.Equals("reboot") && !operation.Equals("shutdown"))
-            {
-                return BadRequest(new ErrorResponse
-                {
-                    Error = { Message = "Invalid operation." }
-                });
-            }
-            try
-            {
-                _service.ExecuteWpeutil(operation);
-                return NoContent();
-            }
-            catch (BmrException e)
-            {
-                // This BmrException maps to 500 with its code and message, and it is not logged.
-                ErrorResponse response = new ErrorResponse
-                {
-                    Error = new ErrorResponse.ErrorModel
-                    {
-                        Code = e.Code,
-                        Message = e.Message,
-                    }
-                };
-                return StatusCode(500, response);
-            }
-            catch (Exception e)
-            {
-                _logger.LogError(e.ToString());
-                return StatusCode(500, new ErrorResponse());
-            }
+            bmrService.SetNetworkAdapter(request);
+            return NoContent();
         }
-        
-        [HttpPost]
-        [Route("network-adapters/configure")]
-        public IActionResult SetNetworkAdapter(SetNetworkRequest request)
+        catch (BmrException ex)
         {
-            try
+            var response = new ErrorResponse()
             {
-                _service.SetNetworkAdapter(request);
-                return NoContent();
-            }
-            catch (BmrException e)
-            {
-                // This BmrException maps to 501 with its code and message, and it is not logged.
-                var response = new ErrorResponse
-                {
-                    Error = new ErrorResponse.ErrorModel
-                    {
-                        Code = e.Code,
-                        Message = e.Message,
-                    }
-                };
-                return StatusCode(501, response);
-            }
-            catch (Exception e)
-            {
-                _logger.LogError(e.ToString());
-                return StatusCode(500, new ErrorResponse());
-            }
+                Error = new ErrorResponse.ErrorModel() { Code = ex.Code, Message = ex.Message }
+            };
+            return StatusCode(501, response);
+        }
+        catch (Exception ex)
+        {
+            logger.LogError(ex.ToString());
+            return StatusCode(500, new ErrorResponse());
         }
     }
 }
