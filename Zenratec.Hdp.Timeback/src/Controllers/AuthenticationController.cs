@@ -42,12 +42,12 @@ namespace Zenratec.Hdp.Timeback.Controllers
                 case AuthenticationService.LoginResult.INVALID_USERNAME_OR_PASSWORD:
                     return Unauthorized(new ErrorResponse
                     {
-                        Error = { Code = 1, Message = "Invalid username or password." },
+                        Error = { Code = AuthenticationService.LoginResult.INVALID_USERNAME_OR_PASSWORD, Message = "Invalid username or password." },
                     });
                 case AuthenticationService.LoginResult.NOT_ADMIN_USER:
                     return Unauthorized(new ErrorResponse
                     {
-                        Error = { Code = 2, Message = "The user does not have administrative privileges." }
+                        Error = { Code = AuthenticationService.LoginResult.NOT_ADMIN_USER, Message = "The user does not have administrative privileges." }
                     });
                 // An unknown result throws instead of returning any response.
                 default:
