@@ -136,12 +136,12 @@ public class ExtensionController : ControllerBase
         catch (Exception e)
         {
             _logger.LogError(e.Message);
-            MethodInvocationResult notificationResult = new()
+            MethodInvocationResult invocationResult = new()
             {
                 Success = false,
                 Output = null,
             };
-            return Ok(notificationResult);
+            return Ok(invocationResult);
         }
 
         MethodInvocationResult methodInvocationResult = new()
