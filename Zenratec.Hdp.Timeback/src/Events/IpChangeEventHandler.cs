@@ -44,10 +44,10 @@ namespace Zenratec.Hdp.Timeback.Events {
 
             // The main adapter is the inventory interface whose address equals the stored
             // hostname. Its MAC address then finds the local adapter.
-            var mainMacAddress = FindMainMacAddress ((dynamic) inventory);
+            var mainMacAddress = FindMainMacAddress (inventory);
             var networkInterface = FindNetworkInterface (mainMacAddress);
             var ipAddress = GetIpv4Address (networkInterface);
-            string currentIp = (string) ((dynamic) inventory).hostname;
+            string currentIp = (string) inventory.hostname;
             if (currentIp.Equals (ipAddress)) {
                 logger.LogInformation ("The changed network interface is not selected by the inventory.");
                 return currentIp;
@@ -58,7 +58,7 @@ namespace Zenratec.Hdp.Timeback.Events {
             // At some cases the update is just to verify the IP address not to change the inventory data,
             // so provide an option to skip updating.
             if (update) {
-                UpdateInventory ((dynamic) inventory, ipAddress);
+                UpdateInventory (inventory, ipAddress);
             }
             return ipAddress;
         }
