@@ -25,9 +25,9 @@ namespace Zenratec.Hdp.Timeback.Events
 		/// </summary>
 		private string FindMainMacAddress(dynamic inventory)
 		{
-			var machineName = (string)inventory.hostname;
+			var ipAddress = (string)inventory.hostname;
 			foreach (var adapter in inventory.network_interfaces)
-				if ((string)adapter.ipv4_address == machineName)
+				if ((string)adapter.ipv4_address == ipAddress)
 					return (string)adapter.mac_address;
 
 			throw new Exception("Could not find a main mac address.");
