@@ -122,8 +122,7 @@ public class HdpUtils
 
         // Throws unless the content is a JSON object; a missing url field gives null.
         var jobj = JObject.Parse(response.Content);
-        var url = (string?)jobj["url"];
-        return url;
+        return (string?)jobj["url"];
     }
 
     public static void OpenManagementServerWebPage()

@@ -61,13 +61,11 @@ public class HdpbApiClient
         try
         {
             var httpResponse = await requestApi(httpClient);
-            var response = new HttpResponse
+            return new HttpResponse
             {
                 StatusCode = (int)httpResponse.StatusCode,
                 Content = await httpResponse.Content.ReadAsStringAsync()
             };
-
-            return response;
         }
         catch (HttpRequestException ex)
         {

@@ -71,12 +71,11 @@ public class TimebackApiClient
     {
         httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", TokenManager.GetAccessToken());
         var response = await invokeRequest(httpClient);
-        var result = new TimebackApiResponse
+        return new TimebackApiResponse
         {
             StatusCode = (int) response.StatusCode,
             Content = await response.Content.ReadAsStringAsync()
         };
-        return result;
     }
     private string MakeUrl(string endpoint)
     {

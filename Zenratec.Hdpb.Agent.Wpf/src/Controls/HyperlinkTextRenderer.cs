@@ -48,15 +48,13 @@ internal static class HyperlinkNavigationActions
 {
     public static Action GetAction(int id)
     {
-        Action action = id switch
+        return id switch
         {
             1 => HdpUtils.OpenManagementServerWebPage,
             2 => OpenLogsWindow,
             3 => OpenJoinWindow,
             _ => throw new ArgumentException("The hyperlink text does not contain a valid ID.")
         };
-
-        return action;
     }
 
     private static async void OpenLogsWindow()
