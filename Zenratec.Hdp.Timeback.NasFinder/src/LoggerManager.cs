@@ -4,7 +4,7 @@ using System.IO;
 using Serilog.Configuration;
 
 
-namespace Zenratec.Hdp.Timeback.ExtensionMethods
+namespace Zenratec.Hdp.Timeback.NasFinder
 {
     static class LoggerManager
     {
