@@ -34,7 +34,7 @@ internal class PacketDataParser
             return null;
         }
 
-        return BitConverter.ToString(header.ToArray())
+        return BitConverter.ToString(header)
             .Replace("-", ":");
     }
 
