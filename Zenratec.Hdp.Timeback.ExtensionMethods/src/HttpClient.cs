@@ -22,7 +22,7 @@ internal class HttpClient
     public HttpResponse Post(string data)
     {
         using var client = CreateHttpClient();
-        var content = new StringContent(data.ToString(), Encoding.UTF8, "application/json");
+        var content = new StringContent(data, Encoding.UTF8, "application/json");
         var response = client.PostAsync(Url, content).GetAwaiter().GetResult();
         return MakeHttpResponse(response);
     }

@@ -57,7 +57,7 @@ internal class Uninstall : IAsynchronousMethod
         {
             action = "uninstall",
             id = "timeback"
-        }).ToString();
+        });
         HdpAgentServiceManager.StartService();
         HdpAgentUtils.WriteTicket(ticket);
 
