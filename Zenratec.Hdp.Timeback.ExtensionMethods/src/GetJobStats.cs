@@ -14,10 +14,10 @@ internal class GetJobStats : IWebsocketMethod
 
     public IDataReceiver Invoke(string args)
     {
-        var argz = JsonSerializer.Deserialize<JobStatsArgs>(args);
-        var jobId = argz.JobId;
+        var jobStatsArgs = JsonSerializer.Deserialize<JobStatsArgs>(args);
+        var jobId = jobStatsArgs.JobId;
         logger.Info($"Start getting job stats of job '{jobId}'.");
-        var receiver = new GetJobStatsDataReceiver(argz);
+        var receiver = new GetJobStatsDataReceiver(jobStatsArgs);
         var task = new GetJobStatsTask
         {
             Task = Task.Run(() => { receiver.Start(); }),

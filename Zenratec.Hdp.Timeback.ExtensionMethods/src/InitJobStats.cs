@@ -31,8 +31,8 @@ internal class InitJobStats : IMethod
 {
     public string Invoke(string args)
     {
-        var argz = JsonSerializer.Deserialize<JobStatsArgs>(args);
-        foreach (var job in argz.BareosJobs)
+        var jobStatsArgs = JsonSerializer.Deserialize<JobStatsArgs>(args);
+        foreach (var job in jobStatsArgs.BareosJobs)
         {
             foreach (var volume in job.Volumes)
             {
