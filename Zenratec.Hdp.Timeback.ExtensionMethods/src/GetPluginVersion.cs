@@ -23,14 +23,14 @@ internal class GetPluginVersion : IMethod
     private string GetVersion()
     {
         var systemDrive = Environment.GetEnvironmentVariable("SystemDrive");
-        var client = Path.Combine(systemDrive + @"\", TimebackPluginFile);
-        if (!File.Exists(client))
+        var pluginFile = Path.Combine(systemDrive + @"\", TimebackPluginFile);
+        if (!File.Exists(pluginFile))
         {
             logger.Warning("Dumper does not exist.");
             return null;
         }
 
-        var info = FileVersionInfo.GetVersionInfo(client);
+        var info = FileVersionInfo.GetVersionInfo(pluginFile);
         return info.ProductVersion;
     }
 }
