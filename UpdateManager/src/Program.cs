@@ -20,25 +20,25 @@ class Program
                 var arguments = JsonSerializer.Deserialize<Arguments>(json, new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower })!;
                 using var client = new ApiClient(arguments.ApiUrl, arguments.AccessToken, arguments.VerifySsl);
                 using var manager = new UpdateManager(client);
-                var status = "";
+                var step = "";
                 try
                 {
-                    status = "download";
-                    manager.PostStatus(status);
+                    step = "download";
+                    manager.PostStatus(step);
                     manager.Download(arguments.DownloadUrl);
-                    status = "update";
-                    manager.PostStatus(status);
+                    step = "update";
+                    manager.PostStatus(step);
                     manager.Install(arguments.InstallerArgs);
-                    manager.PostStatus(status, 1);
+                    manager.PostStatus(step, 1);
                 }
                 catch (InstallException e)
                 {
-                    manager.PostStatus(status, e.ErrorCode, e.Message);
+                    manager.PostStatus(step, e.ErrorCode, e.Message);
                     throw;
                 }
                 catch (Exception e)
                 {
-                    manager.PostStatus(status, -1, e.Message);
+                    manager.PostStatus(step, -1, e.Message);
                     throw;
                 }
             }
