@@ -34,7 +34,7 @@ namespace Zenratec.Hdp.Timeback
 
         public void Download(string url)
         {
-            logger!.Information($"Download: {url}");
+            logger.Information($"Download: {url}");
             var name = Path.GetFileName(url.Split("/").Last());
             var path = Path.GetFullPath(Path.Combine(workingDir, name));
             if (name.Length == 0 || !string.Equals(Path.GetDirectoryName(path), workingDir, StringComparison.OrdinalIgnoreCase))
