@@ -42,8 +42,7 @@ internal class DebugReportOperation : IOperation {
 
     private string CreateReport() {
         var task = Application.GetService<IDebugService>().CreateDebugReportAsync();
-        var reportPath = task.Result;
-        return reportPath;
+        return task.Result;
     }
 
     private void Save() {
