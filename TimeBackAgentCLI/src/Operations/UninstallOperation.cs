@@ -15,7 +15,7 @@ internal class UninstallOperation : IOperation {
         Registry.LocalMachine.DeleteSubKeyTree(keyPath, false);
 
         var uninstallMethod = Methods.GetMethod("uninstall");
-        uninstallMethod.Invoke((string)null);
+        uninstallMethod.Invoke(null);
 
         const int maxWaitCount = 10;
         for (var i = 0; i < maxWaitCount; ++i) {
