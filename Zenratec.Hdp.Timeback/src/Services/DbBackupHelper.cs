@@ -12,11 +12,11 @@ namespace Zenratec.Hdp.Timeback.Services;
 
 internal class DbBackupHelper
 {
-    private ILogger hb;
+    private ILogger logger;
 
     public DbBackupHelper(ILogger logger)
     {
-        hb = logger;
+        this.logger = logger;
     }
 
     public void CheckVss()
@@ -29,7 +29,7 @@ internal class DbBackupHelper
             throw new DbBackupException(result.ExitCode, result.Output);
         }
 
-        hb.LogInformation(result.Output);
+        logger.LogInformation(result.Output);
 
         // We need to determine whether "OK!" is printed as an exit signal.
         // If not, it implies the process was killed prematurely or encountered
@@ -69,7 +69,7 @@ internal class DbBackupHelper
             throw new DbBackupException(result.ExitCode, result.Output);
         }
 
-        hb.LogInformation(result.Output);
+        logger.LogInformation(result.Output);
 
         var response = JsonSerializer.Deserialize<DatabaseInfo>(result.Output);
 
@@ -136,7 +136,7 @@ internal class DbBackupHelper
             throw new DbBackupException(result.ExitCode, result.Output);
         }
 
-        hb.LogInformation(result.Output);
+        logger.LogInformation(result.Output);
     }
 
     public void ShutdownDb(DbOperationWithNamesRequest request)
@@ -151,7 +151,7 @@ internal class DbBackupHelper
             throw new DbBackupException(result.ExitCode, result.Output);
         }
 
-        hb.LogInformation(result.Output);
+        logger.LogInformation(result.Output);
     }
 
     public void StartupDb(DbOperationWithNamesRequest request)
@@ -166,7 +166,7 @@ internal class DbBackupHelper
             throw new DbBackupException(result.ExitCode, result.Output);
         }
 
-        hb.LogInformation(result.Output);
+        logger.LogInformation(result.Output);
     }
 
     private static string EscapeArgument(string value)
@@ -180,7 +180,7 @@ internal class DbBackupHelper
         var programPath = Path.Join(Environment.GetEnvironmentVariable("SystemDrive") ?? "C:", @"Program Files\ZENRATEC\HDP\DbBackup\hdp-db-backup.exe");
         var logPath = Path.Combine(Environment.GetEnvironmentVariable("ProgramData") ?? @"C:\ProgramData", @"ZENRATEC\HDP\Timeback\DbBackup\logs\db-backup.log");
         command = $"{command} --quiet --log-path \"{logPath}\"";
-        hb.LogInformation(command);
+        logger.LogInformation(command);
 
         var executor = new Executor(programPath, command);
 

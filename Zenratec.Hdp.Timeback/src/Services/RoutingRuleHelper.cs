@@ -7,11 +7,11 @@ namespace Zenratec.Hdp.Timeback.Services;
 
 internal class RoutingRuleHelper
 {
-    private ILogger il;
+    private ILogger logger;
 
     public RoutingRuleHelper(ILogger logger)
     {
-        il = logger;
+        this.logger = logger;
     }
 
     public void Add(AddRoutingRuleRequest request)
@@ -34,7 +34,7 @@ internal class RoutingRuleHelper
         }
         catch (Exception ex)
         {
-            il.LogWarning(ex, "Failed to add route.\n");
+            logger.LogWarning(ex, "Failed to add route.\n");
             throw new RoutingRuleException(RoutingRuleError.Misc);
         }
     }
@@ -56,14 +56,14 @@ internal class RoutingRuleHelper
         }
         catch (Exception ex)
         {
-            il.LogWarning(ex, "Failed to delete route.\n");
+            logger.LogWarning(ex, "Failed to delete route.\n");
             throw new RoutingRuleException(RoutingRuleError.Misc);
         }
     }
 
     private string Execute(string command)
     {
-        il.LogInformation(command);
+        logger.LogInformation(command);
 
         return new Executor("cmd", "/c chcp 437 & " + command).Execute().Output.Trim();
     }
@@ -84,7 +84,7 @@ internal class RoutingRuleHelper
             }
         }
 
-        il.LogError("Network interface not found: " + ipAddress + ".");
+        logger.LogError("Network interface not found: " + ipAddress + ".");
         throw new RoutingRuleException(RoutingRuleError.AdapterNotFound);
     }
 }

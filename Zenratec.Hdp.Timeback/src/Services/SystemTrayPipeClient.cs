@@ -6,12 +6,12 @@ namespace Zenratec.Hdp.Timeback.Services;
 
 internal class SystemTrayPipeClient
 {
-    private ILogger io;
+    private ILogger logger;
     private JsonSerializerOptions jsonOptions;
 
     public SystemTrayPipeClient(ILogger logger)
     {
-        io = logger;
+        this.logger = logger;
         jsonOptions = new()
         {
             PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
@@ -35,7 +35,7 @@ internal class SystemTrayPipeClient
             }
             catch (Exception ex)
             {
-                io.LogError(ex.ToString());
+                logger.LogError(ex.ToString());
             }
         }
     }

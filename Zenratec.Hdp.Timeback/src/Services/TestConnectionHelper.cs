@@ -5,11 +5,11 @@ namespace Zenratec.Hdp.Timeback.Services;
 
 internal class TestConnectionHelper
 {
-    private ILogger im;
+    private ILogger logger;
 
     public TestConnectionHelper(ILogger logger)
     {
-        im = logger;
+        this.logger = logger;
     }
 
     public async Task<TestConnectionStatus> TryConnectAsync(string ipAddress, int port)
@@ -19,19 +19,19 @@ internal class TestConnectionHelper
 
         try
         {
-            im.LogInformation($"Connecting to {ipAddress}:{port}...");
+            logger.LogInformation($"Connecting to {ipAddress}:{port}...");
             await client.ConnectAsync(ipAddress, port, cts.Token);
 
             return TestConnectionStatus.Connected;
         }
         catch (Exception ex) when (ex is OperationCanceledException or SocketException)
         {
-            im.LogInformation($"Destination {ipAddress}:{port} is unrechable.");
+            logger.LogInformation($"Destination {ipAddress}:{port} is unrechable.");
             return TestConnectionStatus.Unreachable;
         }
         catch (Exception ex)
         {
-            im.LogError(ex, $"Failed to connect to {ipAddress}:{port}.");
+            logger.LogError(ex, $"Failed to connect to {ipAddress}:{port}.");
             return TestConnectionStatus.UnknownError;
         }
     }
