@@ -36,7 +36,7 @@ internal class DbBackupHelper
         // another underlying error (e.g. insufficient memory).
         if (!result.Output.Contains("OK!"))
         {
-            throw new DbBackupException(10, result.Output);
+            throw new DbBackupException((int)DbBackupExitCode.CheckVssFailed, result.Output);
         }
     }
 
