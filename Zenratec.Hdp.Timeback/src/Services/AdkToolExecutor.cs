@@ -18,14 +18,14 @@ internal partial class AdkToolExecutor
         // The command line is logged at debug level before anything runs.
         logger.LogDebug($"{program} {args}");
 
-        var initEnv = MediaCreationUtils.GetAdkDirectory();
+        var adkDirectory = MediaCreationUtils.GetAdkDirectory();
         // The tool runs through the kit's environment script, so "&&" chains the program after the
         // script has set up the environment in the same shell.
         process = new()
         {
             StartInfo = new ProcessStartInfo
             {
-                FileName = initEnv + "\\Deployment Tools\\DandISetEnv.bat",
+                FileName = adkDirectory + "\\Deployment Tools\\DandISetEnv.bat",
                 Arguments = $"&& {program} {args}",
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

@@ -388,8 +388,8 @@ class RegistryDumper
     /// <param name="keyName">Does not contain a root key, such as `SOFTWARE\abc`.</param>
     public string Dump(string keyName)
     {
-        using var Hkcu = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
-        using var subKey = Hkcu.OpenSubKey(keyName);
+        using var hklm = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64);
+        using var subKey = hklm.OpenSubKey(keyName);
         CollectResult(subKey);
 
         return result.ToString();

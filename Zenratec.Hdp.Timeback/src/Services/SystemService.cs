@@ -164,9 +164,9 @@ public class SystemService : ISystemService
         }
         // CreateSubKey opens the key if it exists or creates it, and writes to HKLM need
         // administrator rights.
-        using var sv = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ZENRATEC\HDP");
-        sv.SetValue("EnableSystemProductIdFailover", 1, RegistryValueKind.DWord);
-        sv.SetValue("SystemProductId", productId, RegistryValueKind.String);
+        using var key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\ZENRATEC\HDP");
+        key.SetValue("EnableSystemProductIdFailover", 1, RegistryValueKind.DWord);
+        key.SetValue("SystemProductId", productId, RegistryValueKind.String);
         logger.LogInformation($"Assigned a failover product id to '{productId}'.");
         return productId;
     }
