@@ -69,7 +69,7 @@ public class AuthenticationService : IAuthenticationService
     /// Issues a new access token with the roles of the given one, which must carry this agent's
     /// signature, issuer and audience; its expiry is not checked.
     /// </summary>
-    public string RefreshToken(string acccessToken)
+    public string RefreshToken(string accessToken)
     {
         var parameters = new TokenValidationParameters
         {
@@ -85,7 +85,7 @@ public class AuthenticationService : IAuthenticationService
         ClaimsPrincipal principal;
         try
         {
-            principal = new JwtSecurityTokenHandler().ValidateToken(acccessToken, parameters, out _);
+            principal = new JwtSecurityTokenHandler().ValidateToken(accessToken, parameters, out _);
         }
         catch (Exception ex) when (ex is ArgumentException or SecurityTokenException)
         {

@@ -31,7 +31,7 @@ namespace Zenratec.Hdp.Timeback.Services.Interfaces
         /// <summary>
         /// The parameter spelling is kept as it stands.
         /// </summary>
-        string RefreshToken(string acccessToken);
+        string RefreshToken(string accessToken);
         int TryLogin(Credential credential);
     }
 }
