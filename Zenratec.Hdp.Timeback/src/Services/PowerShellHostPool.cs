@@ -101,7 +101,7 @@ internal class PowerShellHostPool
     /// </summary>
     private void Initialize()
     {
-        static double ToGb(long bytes) => (double) bytes / Math.Pow(1024, 3);
+        static double ToGb(long bytes) => bytes / Math.Pow(1024, 3);
 
         Win32Api.GetMemoryStatus(out long total, out long avail);
         var totalGb = ToGb(total);

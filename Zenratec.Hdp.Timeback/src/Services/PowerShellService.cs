@@ -23,8 +23,7 @@ namespace Zenratec.Hdp.Timeback.Services
             var host = await this.pool.Acquire();
             try
             {
-                var o = await host.ExecuteAsync(command, timeout);
-                return o;
+                return await host.ExecuteAsync(command, timeout);
             }
             finally
             {
