@@ -28,9 +28,6 @@ namespace Zenratec.Hdp.Timeback.Services.Interfaces
         void StartAuthServer();
         string GenerateAccessToken();
         string GenerateRefreshToken();
-        /// <summary>
-        /// The parameter spelling is kept as it stands.
-        /// </summary>
         string RefreshToken(string accessToken);
         int TryLogin(Credential credential);
     }
