@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using HDPTimebackAPI.Utils;
 using Microsoft.Extensions.Logging;
 using Zenratec.Hdp.Timeback.ExtensionMethods;
 using Zenratec.Hdp.Timeback.Models;

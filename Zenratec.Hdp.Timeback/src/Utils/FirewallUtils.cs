@@ -1,4 +1,4 @@
-namespace HDPTimebackAPI.Utils;
+namespace Zenratec.Hdp.Timeback.Utils;
 
 /// <summary>
 /// Reads the Windows Firewall rules through the HNetCfg.FwPolicy2 COM object.
