@@ -1,5 +1,5 @@
 using Microsoft.Extensions.Logging;
-using Zenratec.Hdp.Timeback.ExtensionMethods.Runtime.InteropServices;
+using System.Runtime.InteropServices;
 using Zenratec.Hdp.Timeback.Models;
 using Zenratec.Hdp.Timeback.Utils.PInvoke;
 using System;
