@@ -23,7 +23,7 @@ internal class DiskInfoUtil
             var diskResult = disk.ToDiskInfo();
             // Hard disks with an empty unique ID, meaning no layout was read, are left out
             // entirely.
-            if (diskResult.DiskType == 1 && string.IsNullOrEmpty(diskResult.UniqueId) == true)
+            if (diskResult.DiskType == (int)DiskTypeEnum.HARD_DISK && string.IsNullOrEmpty(diskResult.UniqueId) == true)
             {
                 continue;
             }
@@ -36,12 +36,12 @@ internal class DiskInfoUtil
                 // without them.
                 case >= 0 and not (int)DiskTypeEnum.DYNAMIC_DISK:
                     List<PartitionInfo> partitionList = [];
-                    foreach (var partitions in disk.GetPartitions())
+                    foreach (var partition in disk.GetPartitions())
                     {
-                        var partitionResult = partitions.ToPartitionInfo();
+                        var partitionResult = partition.ToPartitionInfo();
                         partitionList.Add(partitionResult);
 
-                        DiskExtent diskExtent = partitions.GetDiskExtent();
+                        DiskExtent diskExtent = partition.GetDiskExtent();
                         // Partitions with no matching volume keep a null Volume.
                         if (volumeMap.TryGetValue(diskExtent, out VolumeObject? volume))
                         {
