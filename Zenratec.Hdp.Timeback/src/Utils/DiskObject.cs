@@ -103,7 +103,7 @@ internal class DiskObject
         var msftDisks = Wmi.Invoke($"SELECT * FROM MSFT_Disk WHERE Number = {diskIndex}", "root/Microsoft/Windows/Storage");
         if (msftDisks.Length == 1)
         {
-            return (string)((ManagementBaseObject)msftDisks[0])["Location"] ?? string.Empty;
+            return (string)msftDisks[0]["Location"] ?? string.Empty;
         }
 
         return string.Empty;

@@ -90,8 +90,7 @@ namespace Zenratec.Hdp.Timeback.Utils
       {
          try
          {
-            HttpResponse response = new HttpResponse(task.Result);
-            return response;
+            return new HttpResponse(task.Result);
          }
          catch (AggregateException ae)
          {

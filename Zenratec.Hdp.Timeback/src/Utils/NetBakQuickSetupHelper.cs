@@ -54,7 +54,7 @@ internal class NetBakQuickSetupHelper : QuickSetupHelper
         }
         // Status is set to 1 whether the job was just created or already existed, and only after
         // the inventory and job lookup succeeded.
-        setupKey.SetValue("Status", (int)1, RegistryValueKind.DWord);
+        setupKey.SetValue("Status", 1, RegistryValueKind.DWord);
     }
 
     private void StartBackupJob()

@@ -13,27 +13,23 @@ internal class Win32DriveLayout
 
     public string GetPartitionStyle()
     {
-        string result = this.layout.PartitionStyle switch
+        return this.layout.PartitionStyle switch
         {
             (uint)PARTITION_STYLE.PARTITION_STYLE_MBR => "MBR",
             (uint)PARTITION_STYLE.PARTITION_STYLE_GPT => "GPT",
             (uint)PARTITION_STYLE.PARTITION_STYLE_RAW => "RAW",
             _ => string.Empty,
         };
-
-        return result;
     }
 
     public string GetUniqueId()
     {
-        string result = this.layout.PartitionStyle switch
+        return this.layout.PartitionStyle switch
         {
             (uint)PARTITION_STYLE.PARTITION_STYLE_MBR => this.layout.Mbr.Signature.ToString($"X{sizeof(UInt32) * 2}"),
             (uint)PARTITION_STYLE.PARTITION_STYLE_GPT => this.layout.Gpt.DiskId.ToString().ToUpper(),
             _ => "00000000",
         };
-
-        return result;
     }
 
     public PARTITION_INFORMATION_EX[] GetPartitions()
