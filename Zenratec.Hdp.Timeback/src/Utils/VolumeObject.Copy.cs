@@ -13,11 +13,11 @@ partial class VolumeObject
 {
     private static ILogger logger = Application.GetLogger<Win32Api>();
 
-    private ManagementBaseObject gc;
+    private ManagementBaseObject WmiVolume;
 
     public VolumeObject(ManagementBaseObject wmiVolume)
     {
-        gc = wmiVolume;
+        WmiVolume = wmiVolume;
     }
 
     public VolumeInfo ToVolumeInfo()
@@ -29,10 +29,10 @@ partial class VolumeObject
             Guid = GetGuid(),
             Filesystem = GetFileSystem(),
             DriveLetter = GetDriveLetter(),
-            Name = (string)gc["Label"] ?? "",
-            Capacity = (long)(ulong)(gc["Capacity"] ?? 0UL),
-            FreeSize = (long)(ulong)(gc["FreeSpace"] ?? 0UL),
-            IsSystemVolume = (bool)(gc["SystemVolume"] ?? false),
+            Name = (string)WmiVolume["Label"] ?? "",
+            Capacity = (long)(ulong)(WmiVolume["Capacity"] ?? 0UL),
+            FreeSize = (long)(ulong)(WmiVolume["FreeSpace"] ?? 0UL),
+            IsSystemVolume = (bool)(WmiVolume["SystemVolume"] ?? false),
         };
 
         // Only NTFS (code 1) gets compression, read-only state and mount folders; other file
@@ -40,10 +40,10 @@ partial class VolumeObject
         if (rc.Filesystem == 1)
         {
             // Gain regular Win32 volume name (Such as \\?\Volume{...})
-            string volumeName = (string)gc["DeviceID"];
+            string volumeName = (string)WmiVolume["DeviceID"];
 
             // Gain ntfs-related information
-            rc.Compressed = (bool)gc["Compressed"];
+            rc.Compressed = (bool)WmiVolume["Compressed"];
             rc.IsReadOnly = Win32Api.IsVolumeReadOnly(volumeName);
 
             // Gain mounted folders
@@ -55,7 +55,7 @@ partial class VolumeObject
 
     public DiskExtent GetDiskExtent()
     {
-        string volumeName = (string)gc["DeviceID"] ?? "";
+        string volumeName = (string)WmiVolume["DeviceID"] ?? "";
         // A volume path ending in a backslash opens the root directory rather than the volume
         // device, so it is trimmed before CreateFile.
         if(volumeName.EndsWith('\\'))
@@ -85,7 +85,7 @@ partial class VolumeObject
     private string GetGuid()
     {
         // GUID (After removing prefix "\\?\Volume{" and postfix "}\")
-        string deviceId = (string)gc["DeviceID"] ?? "";
+        string deviceId = (string)WmiVolume["DeviceID"] ?? "";
         // For "\\?\Volume{abc}\" group 1 is "abc". A non-matching ID throws, which aborts
         // ToVolumeInfo.
         var match = VolumeNamePattern().Match(deviceId);
@@ -98,7 +98,7 @@ partial class VolumeObject
     private int GetFileSystem()
     {
         // A null or unrecognised file system maps to -1.
-        return ((string)gc["FileSystem"]) switch
+        return ((string)WmiVolume["FileSystem"]) switch
         {
             "NTFS" => 1,
             "FAT32" => 2,
@@ -108,7 +108,7 @@ partial class VolumeObject
 
     private string GetDriveLetter()
     {
-        string driveLetter = (string)gc["DriveLetter"];
+        string driveLetter = (string)WmiVolume["DriveLetter"];
         // Keeps only the letter, e.g. "C:" gives "C"; a null or empty value gives "".
         if (!string.IsNullOrEmpty(driveLetter))
             return driveLetter[..1];
