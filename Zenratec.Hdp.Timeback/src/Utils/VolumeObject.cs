@@ -1,134 +1,147 @@
-using Microsoft.Extensions.Logging;
-using Zenratec.Hdp.Timeback.ExtensionMethods.Runtime.InteropServices;
-using Zenratec.Hdp.Timeback.Models;
-using Zenratec.Hdp.Timeback.Utils.PInvoke;
 using System;
 using System.Linq;
 using System.Management;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.Logging;
+using Zenratec.Hdp.Timeback.Models;
+using Zenratec.Hdp.Timeback.Utils.PInvoke;
 
-namespace Zenratec.Hdp.Timeback.Utils;
-
-partial class VolumeObject
+namespace Zenratec.Hdp.Timeback.Utils
 {
-    private static ILogger logger = Application.GetLogger<Win32Api>();
-
-    private ManagementBaseObject gc;
-
-    public VolumeObject(ManagementBaseObject wmiVolume)
+    partial class VolumeObject
     {
-        gc = wmiVolume;
-    }
+        private ManagementBaseObject WmiVolume;
 
-    public VolumeInfo ToVolumeInfo()
-    {
-        // WMI boxes these sizes as ulong, so they must be unboxed as ulong before narrowing to
-        // long. A missing value becomes 0 or false.
-        var rc = new VolumeInfo
+        static ILogger logger = Application.GetLogger<Win32Api>();
+
+        public VolumeObject (ManagementBaseObject wmiVolume)
         {
-            Guid = GetGuid(),
-            Filesystem = GetFileSystem(),
-            DriveLetter = GetDriveLetter(),
-            Name = (string)gc["Label"] ?? "",
-            Capacity = (long)(ulong)(gc["Capacity"] ?? 0UL),
-            FreeSize = (long)(ulong)(gc["FreeSpace"] ?? 0UL),
-            IsSystemVolume = (bool)(gc["SystemVolume"] ?? false),
-        };
-
-        // Only NTFS (code 1) gets compression, read-only state and mount folders; other file
-        // systems keep the VolumeInfo defaults.
-        if (rc.Filesystem == 1)
-        {
-            // Gain regular Win32 volume name (Such as \\?\Volume{...})
-            string volumeName = (string)gc["DeviceID"];
-
-            // Gain ntfs-related information
-            rc.Compressed = (bool)gc["Compressed"];
-            rc.IsReadOnly = Win32Api.IsVolumeReadOnly(volumeName);
-
-            // Gain mounted folders
-            rc.MountedFolders = GetMountedFolders(volumeName);
+            WmiVolume = wmiVolume;
         }
 
-        return rc;
-    }
-
-    public DiskExtent GetDiskExtent()
-    {
-        string volumeName = (string)gc["DeviceID"] ?? "";
-        // A volume path ending in a backslash opens the root directory rather than the volume
-        // device, so it is trimmed before CreateFile.
-        if(volumeName.EndsWith('\\'))
-            volumeName = volumeName[..^1];
-
-        using var handle = Win32Api.CreateFile(volumeName);
-        if (handle == null)
-            return null;
-
-        using var nativeBuffer = Win32Api.GetVolumeDiskExtents(handle);
-        if (nativeBuffer == null)
+        public VolumeInfo ToVolumeInfo ()
         {
-            logger.LogWarning("GetVolumeDiskExtents failed for " + volumeName + ".");
-            return null;
+            var volume = new VolumeInfo
+            {
+                Guid = GetGuid (),
+                Filesystem = GetFileSystem (),
+                DriveLetter = GetDriveLetter (),
+                Name = (string)WmiVolume ["Label"] ?? "",
+                Capacity = (long)(ulong)(WmiVolume ["Capacity"] ?? 0UL),
+                FreeSize = (long)(ulong)(WmiVolume ["FreeSpace"] ?? 0UL),
+                IsSystemVolume = (bool)(WmiVolume ["SystemVolume"] ?? false)
+            };
+
+            // Compression, read-only state and mounted folders are read only for NTFS, which
+            // GetFileSystem maps to 1.
+            if (volume.Filesystem == 1)
+            {
+                var name = (string)WmiVolume ["DeviceID"];
+
+                volume.Compressed = (bool)WmiVolume ["Compressed"];
+                volume.IsReadOnly = Win32Api.IsVolumeReadOnly (name);
+                volume.MountedFolders = GetMountedFolders (name);
+            }
+
+            return volume;
         }
 
-        var volumeDiskExtents = nativeBuffer.ToStructure<VOLUME_DISK_EXTENTS>();
-        // A volume spanning several disks reports only its first disk and offset.
-        var extent = volumeDiskExtents.Extents[0]; // Only cares about first extent
-        return new DiskExtent
+        public DiskExtent? GetDiskExtent ()
         {
-            DiskNumber = (int)extent.DiskNumber,
-            PartitionOffset = extent.StartingOffset,
-        };
-    }
+            var deviceId = (string)WmiVolume ["DeviceID"] ?? "";
 
-    private string GetGuid()
-    {
-        // GUID (After removing prefix "\\?\Volume{" and postfix "}\")
-        string deviceId = (string)gc["DeviceID"] ?? "";
-        // For "\\?\Volume{abc}\" group 1 is "abc". A non-matching ID throws, which aborts
-        // ToVolumeInfo.
-        var match = VolumeNamePattern().Match(deviceId);
-        if (!match.Success)
-            throw new Exception("Got malformed volume device ID: " + deviceId);
+            // The trailing backslash is removed so the path names the volume device rather than
+            // its root directory.
+            if (deviceId.EndsWith ('\\'))
+            {
+                deviceId = deviceId [0..^1];
+            }
 
-        return match.Groups[1].ToString();
-    }
+            using SafeHandle? fileHandle = Win32Api.CreateFile (deviceId);
 
-    private int GetFileSystem()
-    {
-        // A null or unrecognised file system maps to -1.
-        return ((string)gc["FileSystem"]) switch
+            if (fileHandle == null)
+            {
+                return null;
+            }
+
+            using NativeBuffer? extents = Win32Api.GetVolumeDiskExtents (fileHandle);
+
+            if (extents == null)
+            {
+                logger.LogWarning ("GetVolumeDiskExtents failed for " + deviceId + ".");
+                return null;
+            }
+
+            var structure = extents.ToStructure<VOLUME_DISK_EXTENTS> ();
+            // Only the first extent is read, so a volume that spans several disks reports just its
+            // first disk and offset.
+            var diskExtent = structure.Extents [0];
+
+            return new DiskExtent
+            {
+                DiskNumber = (int)diskExtent.DiskNumber,
+                PartitionOffset = diskExtent.StartingOffset
+            };
+        }
+
+        private string GetGuid ()
         {
-            "NTFS" => 1,
-            "FAT32" => 2,
-            _ => -1,
-        };
+            var name = (string)WmiVolume ["DeviceID"] ?? "";
+            var match = VolumeNamePattern ().Match (name);
+
+            if (!match.Success)
+            {
+                // A device ID without the Volume{...} form stops the whole conversion here.
+                throw new Exception ("Got malformed volume device ID: " + name);
+            }
+
+            return match.Groups [1].ToString ();
+        }
+
+        private int GetFileSystem ()
+        {
+            return (string)WmiVolume ["FileSystem"] switch
+            {
+                "NTFS" => 1,
+                "FAT32" => 2,
+                _ => -1,
+            };
+        }
+
+        private string GetDriveLetter ()
+        {
+            var path = (string)WmiVolume ["DriveLetter"];
+
+            if (!string.IsNullOrEmpty (path))
+            {
+                return path [0..1];
+            }
+
+            // A drive letter comes back as "C:", so only the letter itself is kept, and an absent
+            // or empty letter gives "".
+            return "";
+        }
+
+        private string [] GetMountedFolders (string volumeName)
+        {
+            return Win32Api.GetVolumePaths(volumeName)
+                .Where (path => MountedFolderPattern().IsMatch(path))
+                .ToArray();
+        }
+
+        /// <summary>
+        /// The first group captures the text between the braces, so "\\?\Volume{abc}\" yields
+        /// "abc".
+        /// </summary>
+        [GeneratedRegex(@".+Volume{(.+)}.")]
+        private static partial Regex VolumeNamePattern();
+
+        /// <summary>
+        /// Only paths on a lettered drive below its root count as mounted folders, so "D:\mnt"
+        /// matches and a bare "D:\" does not.
+        /// </summary>
+        [GeneratedRegex(@"^([A-Z]):\\.+$")]
+        private static partial Regex MountedFolderPattern();
     }
-
-    private string GetDriveLetter()
-    {
-        string driveLetter = (string)gc["DriveLetter"];
-        // Keeps only the letter, e.g. "C:" gives "C"; a null or empty value gives "".
-        if (!string.IsNullOrEmpty(driveLetter))
-            return driveLetter[..1];
-        return "";
-    }
-
-    private string[] GetMountedFolders(string volumeName)
-    {
-        // Filter path list with regex to strip off external mount points
-        return Win32Api.GetVolumePaths(volumeName)
-                       .Where(path => MountedFolderPattern().IsMatch(path))
-                       .ToArray();
-    }
-
-    [GeneratedRegex(".+Volume{(.+)}.")]
-    private static partial Regex VolumeNamePattern();
-
-    /// <summary>
-    /// Needs at least one character after "X:\", so bare drive roots such as "D:\" are excluded.
-    /// </summary>
-    [GeneratedRegex(@"^([A-Z]):\\.+$")]
-    private static partial Regex MountedFolderPattern();
 }
