@@ -8,7 +8,7 @@ namespace Zenratec.Hdp.Timeback.Utils;
 
 internal class BusinessQuickSetupHelper(RegistryKey setupKey) : QuickSetupHelper(setupKey)
 {
-    protected override string CredentailTargetName => "ZENRATEC_HDP_Business_Agent_Setup";
+    protected override string CredentialTargetName => "ZENRATEC_HDP_Business_Agent_Setup";
 
     private string? managementServerUrl;
     private bool verifySsl;

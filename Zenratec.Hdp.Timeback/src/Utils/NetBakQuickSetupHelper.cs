@@ -27,7 +27,7 @@ internal class NetBakQuickSetupHelper : QuickSetupHelper
     {
     }
 
-    protected override string CredentailTargetName => "ZENRATEC_NetBak_PC_Agent_Setup";
+    protected override string CredentialTargetName => "ZENRATEC_NetBak_PC_Agent_Setup";
 
     public override void Setup()
     {

@@ -19,7 +19,7 @@ internal abstract class QuickSetupHelper : IDisposable
         this.setupKey = setupKey;
     }
 
-    protected abstract string CredentailTargetName { get; }
+    protected abstract string CredentialTargetName { get; }
 
     /// <summary>
     /// The Business product is checked first, so it wins when both are enabled. Null means neither
@@ -81,7 +81,7 @@ internal abstract class QuickSetupHelper : IDisposable
         {
             try
             {
-                var cred = Win32Api.ReadCredential(CredentailTargetName);
+                var cred = Win32Api.ReadCredential(CredentialTargetName);
                 return (cred.UserName, cred.Password);
             }
             catch (Win32ApiException ex)
@@ -97,7 +97,7 @@ internal abstract class QuickSetupHelper : IDisposable
     {
         try
         {
-            Win32Api.DeleteCredential(CredentailTargetName);
+            Win32Api.DeleteCredential(CredentialTargetName);
             logger.LogInformation("Deleted NAS credentials.");
         }
         catch (Win32ApiException ex)
@@ -122,7 +122,7 @@ internal class BusinessQuickSetupHelper : QuickSetupHelper
     
     public BusinessQuickSetupHelper(RegistryKey setupKey) : base(setupKey) {}
 
-    protected override string CredentailTargetName => "ZENRATEC_HDP_Business_Agent_Setup";
+    protected override string CredentialTargetName => "ZENRATEC_HDP_Business_Agent_Setup";
 
     public override void Setup()
     {
